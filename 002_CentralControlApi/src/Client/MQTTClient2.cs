@@ -1,0 +1,208 @@
+using System;
+using System.Threading.Tasks;
+using System.Security.Cryptography.X509Certificates;
+using MQTTnet;
+using MQTTnet.Client;
+using MQTTnet.Client.Disconnecting;
+using MQTTnet.Client.Options;
+using MQTTnet.Client.Receiving;
+using CentralControlApi.Helper;
+using Microsoft.EntityFrameworkCore;
+using MySql;
+using MySql.Models;
+
+namespace CentralControlApi.Client
+{
+    public class MQTTClient2
+    {
+        public static IMqttClient mqttClient;
+
+        private static MQTTClient2 _instance;
+
+        private static readonly object _createLockObj = new object();
+
+        public event EventHandler<MqttApplicationMessageReceivedEventArgs> ServerReply;
+
+        /// <summary>
+        /// 获取单例
+        /// </summary>
+        /// <returns></returns>
+        public static MQTTClient2 GetInstance()
+        {
+            if (_instance == null)
+            {
+                lock (_createLockObj)
+                {
+                    if (_instance == null)
+                    {
+                        _instance = new MQTTClient2();
+                    }
+                }
+            }
+            return _instance;
+        }
+
+        private bool initConnect()
+        {
+            try
+            {
+                ConnectMqttServerAsync();
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                return false;
+            }
+        }
+
+        public MQTTClient2()
+        {
+            initConnect();
+        }
+
+        private async void ConnectMqttServerAsync()
+        {
+            try
+            {
+                MqttFactory mf = new MqttFactory();
+                mqttClient = mf.CreateMqttClient();
+                var options = new MqttClientOptionsBuilder()
+                                .WithTcpServer("127.0.0.1", 1885)//IP地址与端口
+                                .WithCredentials("YOUR_MQTT_USERNAME", "YOUR_MQTT_PASSWORD")//用户名与密码
+                                .WithClientId("MQTT2_milerel@123_" + Guid.NewGuid().ToString().Substring(0, 5))
+                                .Build();
+                mqttClient.UseDisconnectedHandler(async e =>
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5));
+                    try
+                    {
+                        if(mqttClient != null)
+                            await mqttClient.ConnectAsync(options);
+                    }
+                    catch
+                    {
+
+                    }
+                    return;
+                });
+                mqttClient.UseApplicationMessageReceivedHandler(e =>
+                {
+                });
+                await mqttClient.ConnectAsync(options);
+            }
+            catch (System.Exception ex)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// 订阅
+        /// </summary>
+        /// <param name="topicName"></param>
+        public async void Subscribe(string topicName)
+        {
+            var topic = topicName.Trim();
+            if (string.IsNullOrEmpty(topic))
+            {
+                return;
+            }
+
+            if (!mqttClient.IsConnected) return;
+
+            await mqttClient.SubscribeAsync(new TopicFilterBuilder().WithTopic(topic).Build());
+        }
+
+        /// <summary>
+        /// 取消订阅
+        /// </summary>
+        /// <param name="topicName"></param>
+        /// <returns></returns>
+        public async void Unsubscribe(string topicName)
+        {
+            var topic = topicName.Trim();
+            if (string.IsNullOrEmpty(topic))
+            {
+                return;
+            }
+
+            if (!mqttClient.IsConnected) return;
+
+            await mqttClient.UnsubscribeAsync(topic);
+        }
+
+        /// <summary>
+        /// 发布消息-字节形式
+        /// </summary>
+        /// <param name="topicName"></param>
+        /// <param name="message"></param>
+        public async void Publish(string topicName, Byte[] message, bool Retain = false)
+        {
+            try
+            {
+                var topic = topicName.Trim();
+                if (string.IsNullOrEmpty(topic))
+                {
+                    return;
+                }
+
+                if (!mqttClient.IsConnected) return;
+                var msg = new MqttApplicationMessageBuilder()
+                    .WithTopic(topic)
+                    .WithPayload(message)
+                    .WithExactlyOnceQoS()
+                    .WithRetainFlag(Retain)
+                    .Build();
+                await mqttClient.PublishAsync(msg);
+            }
+            catch (Exception ex)
+            {
+               
+            }
+        }
+
+        /// <summary>
+        /// 发布消息-字符串形式
+        /// </summary>
+        /// <param name="topicName"></param>
+        /// <param name="message"></param>
+        public async void Publish(string topicName, string message, bool Retain = false)
+        {
+            try
+            {
+                var topic = topicName.Trim();
+                if (string.IsNullOrEmpty(topic))
+                {
+                    return;
+                }
+
+                if (!mqttClient.IsConnected) return;
+                var msg = new MqttApplicationMessageBuilder()
+                    .WithTopic(topic)
+                    .WithPayload(message)
+                    .WithExactlyOnceQoS()
+                    .WithRetainFlag(Retain)
+                    .Build();
+                await mqttClient.PublishAsync(msg);
+            }
+            catch (Exception ex)
+            {
+                
+            }
+        }
+
+        /// <summary>
+        /// 关闭mqtt客户端
+        /// </summary>
+        public async void Disconnect()
+        {
+            await mqttClient.DisconnectAsync();
+            mqttClient.Dispose();
+            mqttClient = null;
+            lock (_createLockObj)
+            {
+                _instance = null;
+            }
+        }
+    }
+}

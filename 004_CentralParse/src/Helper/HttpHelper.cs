@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Net;
+
+namespace CentralParse.Helper
+{
+    public static class HttpHelper
+    {
+        //HTTP下载文件
+        public static Tuple<bool, string> HttpDownloadFile(string url, string fullPath)
+        {
+            try
+            {
+                // The path must contain a backslash. With none, dirIndex is -1, Substring throws,
+                // and the failure comes back as (false, ...).
+                var dirIndex = fullPath.LastIndexOf("\\");
+                var dirPath = fullPath.Substring(0, dirIndex);
+                if (!Directory.Exists(dirPath))
+                {
+                    Directory.CreateDirectory(dirPath);
+                }
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
+                Stream responseStream = (request.GetResponse() as HttpWebResponse).GetResponseStream();
+                // FileMode.Create overwrites any existing file at the path.
+                Stream stream = new FileStream(fullPath, FileMode.Create);
+                byte[] bArr = new byte[1024];
+                // The body is copied in 1 KB chunks until Read returns 0.
+                int size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                while (size > 0)
+                {
+                    stream.Write(bArr, 0, size);
+                    size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                }
+                // The streams are closed only on the success path.
+                stream.Close();
+                responseStream.Close();
+                return new Tuple<bool, string>(true, "获取成功");
+            }
+            catch (Exception e)
+            {
+                return new Tuple<bool, string>(false, e.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,320 @@
+using System;
+using MQTT.Model;
+using MQTTnet;
+using MQTTnet.Server;
+
+using System.Net;
+using MySql;
+using System.Net.Sockets;
+using MQTTnet.Protocol;
+using System.Text;
+using MQTTnet.Client.Receiving;
+using System.Threading.Tasks;
+
+namespace MQTT
+{
+    /// <summary>
+    /// Process-wide embedded broker; it accepts clients on every IPv4 interface at port 1884 and
+    /// turns matching incoming messages into the three events below.
+    /// </summary>
+    public class MQTTServer
+    {
+        private static readonly object _createLockObj = new object();
+        private static MQTTServer _instance;
+        public static IMqttServer mqttServer;
+
+        /// <summary>
+        /// Handlers are invoked directly from the broker's message handler, so they run on its
+        /// thread and must be attached before any matching message arrives, or the Invoke call
+        /// throws on a null event.
+        /// </summary>
+        public event EventHandler<MQTTMessageModel> NewMQTTMessage;
+        public event EventHandler<MQTTApiModel> NewMQTTApi;
+        public event EventHandler<string> NewCentralizedActive;
+
+        /// <summary>
+        /// Double-checked locking so concurrent callers share one broker instead of each trying to
+        /// bind port 1884.
+        /// </summary>
+        public static MQTTServer GetInstance()
+        {
+            if (_instance == null)
+            {
+                lock (_createLockObj)
+                {
+                    if (_instance == null)
+                    {
+                        _instance = new MQTTServer();
+                    }
+                }
+            }
+            return _instance;
+        }
+
+        /// <summary>
+        /// InitMqttServerAsync is async void, so start-up errors are caught inside it and never
+        /// reach this catch; the return value is always true.
+        /// </summary>
+        private bool initConnect()
+        {
+            try
+            {
+                InitMqttServerAsync();
+                return true;
+            }
+            catch (Exception e)
+            {
+                return false;
+            }
+        }
+
+        public MQTTServer()
+        {
+            initConnect();
+        }
+
+        private async void InitMqttServerAsync()
+        {
+            try
+            {
+                var options = new MqttServerOptionsBuilder()
+                    .WithConnectionValidator(p =>
+                    {
+                        // Both username and password must be non-empty before the database is
+                        // queried; any other case rejects the connection with
+                        // BadUserNameOrPassword.
+                        if (!string.IsNullOrEmpty(p.Username) && !string.IsNullOrEmpty(p.Password) && MySqlHelper.LoginCheck(p.Username, p.Password))
+                        {
+                            return;
+                        }
+                        p.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
+
+                    })
+                    .WithApplicationMessageInterceptor(context =>
+                    {
+
+                    })
+                    .WithSubscriptionInterceptor(context =>
+                    {
+
+                    })
+                    .WithDefaultEndpointBoundIPAddress(IPAddress.Parse("0.0.0.0"))
+                    .WithDefaultEndpointPort(1884);
+
+                mqttServer = new MqttFactory().CreateMqttServer();
+                // Branches are tested in order and only the first match runs, so a topic matching
+                // several filters is handled by the earliest one.
+                mqttServer.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate((e) =>
+                {
+                    if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/d2s/01_0012_01/#"))
+                    {
+                        // Drops the prefix and removes all remaining slashes, so
+                        // "/d2s/01_0012_01/123/45" gives Imei "12345".
+                        var imei = e.ApplicationMessage.Topic.Replace("/d2s/01_0012_01/", "").Replace("/", "");
+                        NewMQTTMessage.Invoke(this, new MQTTMessageModel
+                        {
+                            Imei = imei,
+                            Topic = e.ApplicationMessage.Topic,
+                            Payload = e.ApplicationMessage.Payload
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Data/HeartBeat/#") ||
+                        MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Data/Reply/#") ||
+                        MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/s2d/01_0012_01/#"))
+                    {
+                        //DO NOTHING
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Subscribe/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Subscribe",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Schedule/Control/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Schedule",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Centralized/Control/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Centralized",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Centralized/Active/#"))
+                    {
+                        // Raises NewCentralizedActive with only the decoded payload; the topic is
+                        // not passed on.
+                        NewCentralizedActive(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { }));
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Control/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Control",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Server/Updated/#"))
+                    {
+                        //DO NOTHING
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Charge/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Charge",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Unallocated/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Unallocated",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/DevStatus/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "DevStatus",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/ConnType/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "ConnType",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/PowerConfig/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "PowerConfig",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Meter/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "Meter",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/DevData/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "DevData",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/RefreshDB/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "RefreshDB",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/RemoveGPRS/#"))
+                    {
+                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        {
+                            Type = "RemoveGPRS",
+                            Topic = e.ApplicationMessage.Topic,
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                        });
+                    }
+                });
+                // The four connection and subscription handlers are empty and only satisfy the
+                // broker's handler slots.
+                mqttServer.ClientSubscribedTopicHandler = new MqttServerClientSubscribedHandlerDelegate(MqttServer_SubscribedTopic);
+                mqttServer.ClientUnsubscribedTopicHandler = new MqttServerClientUnsubscribedTopicHandlerDelegate(MqttServer_UnSubscribedTopic);
+
+                mqttServer.UseClientConnectedHandler(MqttServer_ClientConnected);
+                mqttServer.UseClientDisconnectedHandler(MqttServer_ClientDisConnected);
+                // Building options and setting every handler come before StartAsync, so no message
+                // can arrive before the routing handler is in place.
+                await mqttServer.StartAsync(options.Build());
+            }
+            catch (Exception r)
+            {
+
+            }
+        }
+
+        private static async Task MqttServer_SubscribedTopic(MqttServerClientSubscribedTopicEventArgs e)
+        {
+        }
+
+        private static async Task MqttServer_UnSubscribedTopic(MqttServerClientUnsubscribedTopicEventArgs e)
+        {
+        }
+
+        private static async Task MqttServer_ClientConnected(MqttServerClientConnectedEventArgs e)
+        {
+        }
+
+        private static async Task MqttServer_ClientDisConnected(MqttServerClientDisconnectedEventArgs e)
+        {
+        }
+
+        /// <summary>
+        /// Stopping before disposing closes client sessions first; clearing _instance lets
+        /// GetInstance start a new broker afterwards.
+        /// </summary>
+        public async void Disconnect()
+        {
+            await mqttServer.StopAsync();
+            mqttServer.Dispose();
+            mqttServer = null;
+            lock (_createLockObj)
+            {
+                _instance = null;
+            }
+        }
+
+        /// <summary>
+        /// Returns the last IPv4 address in the host's DNS entry, or an empty string when there is
+        /// none.
+        /// </summary>
+        private string GetAddressIP()
+        {
+            string AddressIP = string.Empty;
+            foreach (IPAddress _IPAddress in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
+            {
+                if (_IPAddress.AddressFamily.ToString() == "InterNetwork")
+                {
+                    AddressIP = _IPAddress.ToString();
+                }
+            }
+            return AddressIP;
+        }
+    }
+}
