@@ -448,6 +448,33 @@ namespace MySql
                 }
             }
         }
+        public static User GetChargingUser(string code)
+        {
+            using (AuxDataContext db = new AuxDataContext())
+            {
+                return (from device in db.Devices
+                        join user_dev in db.UserDevices on device.Id equals user_dev.DevId
+                        join user in db.Users on user_dev.UserId equals user.Id
+                        where device.Code == code && user.Charging == 1 && user.Status > 0
+                        select user).FirstOrDefault();
+            }
+        }
+        public static DevMessage GetDevMessage(string code)
+        {
+            using (AuxDataContext db = new AuxDataContext())
+            {
+                Alldeviceview device = db.Alldeviceviews.Where(x => x.DevCode == code).FirstOrDefault();
+                if (device == null)
+                {
+                    return null;
+                }
+                string group = (from gd in db.GroupDevices
+                                join g in db.Groups on gd.GroupId equals g.Id
+                                where gd.DevId == device.DevId
+                                select g.Name).FirstOrDefault();
+                return new DevMessage() { ID = device.DevId, Name = device.DevName, Group = group, Imei = device.Imei };
+            }
+        }
         public class DevMessage
         {
             public string ID { get; set; }

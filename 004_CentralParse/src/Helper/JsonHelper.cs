@@ -13,6 +13,10 @@ namespace CentralParse.Helper
         {
             return JsonConvert.SerializeObject(o);
         }
+        public static string SerializeObject<T>(T o)
+        {
+            return JsonConvert.SerializeObject(o);
+        }
         public static T DeserializeJsonToObject<T>(string json) where T : class
         {
             JsonSerializer serializer = new JsonSerializer();

@@ -1,7 +1,7 @@
 using CentralParse.CustomEventArgs;
 using CentralParse.Helper;
 using CentralParse.ISys;
-using CentralParse.Model.MQTTJsonModels;
+using static CentralParse.Model.MQTTJsonModels;
 using LogSaver;
 using MySql;
 using System;

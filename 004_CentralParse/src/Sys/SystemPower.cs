@@ -1,4 +1,4 @@
-using CentralParse.Model.MQTTJsonModels;
+using static CentralParse.Model.MQTTJsonModels;
 using System;
 using System.Collections.Generic;
 

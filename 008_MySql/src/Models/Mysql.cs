@@ -379,4 +379,57 @@ namespace MySql.Models
         public string UserId { get; set; }
         public string ParentId { get; set; }
     }
+
+    public class Group
+    {
+        public string Id { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public int Level { get; set; }
+        public string Type { get; set; }
+        public string ParentId { get; set; }
+    }
+
+    public class Electrovalence
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    public class CentralizedDetail
+    {
+        public string Id { get; set; }
+        public string CentralizedId { get; set; }
+        public string Key { get; set; }
+        public string Value { get; set; }
+        public string Status { get; set; }
+        public string Remark { get; set; }
+
+        [JsonIgnore]
+        public virtual Centralized Centralized { get; set; }
+    }
+
+    public class ControlLog
+    {
+        public string Id { get; set; }
+        public string DevId { get; set; }
+        public string AccountId { get; set; }
+        public string Type { get; set; }
+        public string Key { get; set; }
+        public string OldValue { get; set; }
+        public string NewValue { get; set; }
+        public DateTime Time { get; set; }
+    }
+
+    public class UserLog
+    {
+        public string Id { get; set; }
+        public string Type { get; set; }
+        public string Log { get; set; }
+        public string User { get; set; }
+        public string Code { get; set; }
+        public string Key { get; set; }
+        public string Value { get; set; }
+        public DateTime Time { get; set; }
+    }
 }

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using Centralized = MySql.Models.Centralized;
+using Group = MySql.Models.Group;
+using Schedule = MySql.Models.Schedule;
+using Electrovalence = MySql.Models.Electrovalence;
 
 #nullable disable
 
