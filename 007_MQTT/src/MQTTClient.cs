@@ -1,7 +1,5 @@
 using System;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Options;
 using MQTTnet.Protocol;
 using LogSaver;
 using System.Threading.Tasks;
@@ -74,7 +72,7 @@ namespace MQTT
                 {
                     ip = "127.0.0.1";
                 }
-                var factory = new MqttFactory();
+                var factory = new MqttClientFactory();
                 // Replaces the static client, so a second connection attempt through this method
                 // drops the reference to the earlier client without disposing it.
                 mqttClient = factory.CreateMqttClient();
@@ -86,7 +84,7 @@ namespace MQTT
                 // On every disconnect, wait 5 seconds and try once to reconnect with the same
                 // options; a failed attempt raises another disconnect, so retries continue every 5
                 // seconds until one succeeds.
-                mqttClient.UseDisconnectedHandler(
+                mqttClient.DisconnectedAsync +=
                         async (e) =>
                          {
                              await Task.Delay(TimeSpan.FromSeconds(5));
@@ -103,7 +101,7 @@ namespace MQTT
                              {
 
                              }
-                         });
+                         };
                 await mqttClient.ConnectAsync(options);
             }
             catch (Exception e)
@@ -127,7 +125,7 @@ namespace MQTT
             if (mqttClient.IsConnected == false)
             { return; }
 
-            await mqttClient.SubscribeAsync(new TopicFilterBuilder().WithTopic(s_topic).Build());
+            await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(s_topic).Build());
         }
 
         public async void Unsubscribe(string topicName)

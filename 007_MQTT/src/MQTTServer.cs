@@ -8,7 +8,7 @@ using MySql;
 using System.Net.Sockets;
 using MQTTnet.Protocol;
 using System.Text;
-using MQTTnet.Client.Receiving;
+using System.Buffers;
 using System.Threading.Tasks;
 
 namespace MQTT
@@ -21,7 +21,7 @@ namespace MQTT
     {
         private static readonly object _createLockObj = new object();
         private static MQTTServer _instance;
-        public static IMqttServer mqttServer;
+        public static MqttServer mqttServer;
 
         /// <summary>
         /// Handlers are invoked directly from the broker's message handler, so they run on its
@@ -78,35 +78,28 @@ namespace MQTT
             try
             {
                 var options = new MqttServerOptionsBuilder()
-                    .WithConnectionValidator(p =>
+                    .WithDefaultEndpoint()
+                    .WithDefaultEndpointBoundIPAddress(IPAddress.Parse("0.0.0.0"))
+                    .WithDefaultEndpointPort(1884);
+
+                mqttServer = new MqttServerFactory().CreateMqttServer(options.Build());
+                mqttServer.ValidatingConnectionAsync += async p =>
                     {
                         // Both username and password must be non-empty before the database is
                         // queried; any other case rejects the connection with
                         // BadUserNameOrPassword.
-                        if (!string.IsNullOrEmpty(p.Username) && !string.IsNullOrEmpty(p.Password) && MySqlHelper.LoginCheck(p.Username, p.Password))
+                        if (!string.IsNullOrEmpty(p.UserName) && !string.IsNullOrEmpty(p.Password) && MySqlHelper.LoginCheck(p.UserName, p.Password))
                         {
                             return;
                         }
                         p.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
 
-                    })
-                    .WithApplicationMessageInterceptor(context =>
-                    {
-
-                    })
-                    .WithSubscriptionInterceptor(context =>
-                    {
-
-                    })
-                    .WithDefaultEndpointBoundIPAddress(IPAddress.Parse("0.0.0.0"))
-                    .WithDefaultEndpointPort(1884);
-
-                mqttServer = new MqttFactory().CreateMqttServer();
+                    };
                 // Branches are tested in order and only the first match runs, so a topic matching
                 // several filters is handled by the earliest one.
-                mqttServer.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate((e) =>
+                mqttServer.InterceptingPublishAsync += async (e) =>
                 {
-                    if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/d2s/01_0012_01/#"))
+                    if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/d2s/01_0012_01/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         // Drops the prefix and removes all remaining slashes, so
                         // "/d2s/01_0012_01/123/45" gives Imei "12345".
@@ -115,153 +108,153 @@ namespace MQTT
                         {
                             Imei = imei,
                             Topic = e.ApplicationMessage.Topic,
-                            Payload = e.ApplicationMessage.Payload
+                            Payload = e.ApplicationMessage.Payload.ToArray()
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Data/HeartBeat/#") ||
-                        MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Data/Reply/#") ||
-                        MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/s2d/01_0012_01/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Data/HeartBeat/#") == MqttTopicFilterCompareResult.IsMatch ||
+                        MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Data/Reply/#") == MqttTopicFilterCompareResult.IsMatch ||
+                        MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/s2d/01_0012_01/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         //DO NOTHING
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Subscribe/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Subscribe/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Subscribe",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Schedule/Control/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Schedule/Control/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Schedule",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Centralized/Control/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Centralized/Control/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Centralized",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Centralized/Active/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Centralized/Active/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         // Raises NewCentralizedActive with only the decoded payload; the topic is
                         // not passed on.
-                        NewCentralizedActive(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { }));
+                        NewCentralizedActive(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray()));
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Control/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Control/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Control",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Server/Updated/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Server/Updated/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         //DO NOTHING
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Charge/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Charge/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Charge",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Unallocated/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Unallocated/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Unallocated",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/DevStatus/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/DevStatus/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "DevStatus",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/ConnType/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/ConnType/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "ConnType",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/PowerConfig/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/PowerConfig/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "PowerConfig",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/Meter/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Meter/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Meter",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/DevData/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/DevData/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "DevData",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/RefreshDB/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/RefreshDB/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "RefreshDB",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                    else if (MqttTopicFilterComparer.IsMatch(e.ApplicationMessage.Topic, "/Client/RemoveGPRS/#"))
+                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/RemoveGPRS/#") == MqttTopicFilterCompareResult.IsMatch)
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "RemoveGPRS",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { })
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
                         });
                     }
-                });
+                };
                 // The four connection and subscription handlers are empty and only satisfy the
                 // broker's handler slots.
-                mqttServer.ClientSubscribedTopicHandler = new MqttServerClientSubscribedHandlerDelegate(MqttServer_SubscribedTopic);
-                mqttServer.ClientUnsubscribedTopicHandler = new MqttServerClientUnsubscribedTopicHandlerDelegate(MqttServer_UnSubscribedTopic);
+                mqttServer.ClientSubscribedTopicAsync += MqttServer_SubscribedTopic;
+                mqttServer.ClientUnsubscribedTopicAsync += MqttServer_UnSubscribedTopic;
 
-                mqttServer.UseClientConnectedHandler(MqttServer_ClientConnected);
-                mqttServer.UseClientDisconnectedHandler(MqttServer_ClientDisConnected);
+                mqttServer.ClientConnectedAsync += MqttServer_ClientConnected;
+                mqttServer.ClientDisconnectedAsync += MqttServer_ClientDisConnected;
                 // Building options and setting every handler come before StartAsync, so no message
                 // can arrive before the routing handler is in place.
-                await mqttServer.StartAsync(options.Build());
+                await mqttServer.StartAsync();
             }
             catch (Exception r)
             {
@@ -269,19 +262,19 @@ namespace MQTT
             }
         }
 
-        private static async Task MqttServer_SubscribedTopic(MqttServerClientSubscribedTopicEventArgs e)
+        private static async Task MqttServer_SubscribedTopic(ClientSubscribedTopicEventArgs e)
         {
         }
 
-        private static async Task MqttServer_UnSubscribedTopic(MqttServerClientUnsubscribedTopicEventArgs e)
+        private static async Task MqttServer_UnSubscribedTopic(ClientUnsubscribedTopicEventArgs e)
         {
         }
 
-        private static async Task MqttServer_ClientConnected(MqttServerClientConnectedEventArgs e)
+        private static async Task MqttServer_ClientConnected(ClientConnectedEventArgs e)
         {
         }
 
-        private static async Task MqttServer_ClientDisConnected(MqttServerClientDisconnectedEventArgs e)
+        private static async Task MqttServer_ClientDisConnected(ClientDisconnectedEventArgs e)
         {
         }
 
@@ -291,7 +284,7 @@ namespace MQTT
         /// </summary>
         public async void Disconnect()
         {
-            await mqttServer.StopAsync();
+            await mqttServer.StopAsync(new MqttServerStopOptions());
             mqttServer.Dispose();
             mqttServer = null;
             lock (_createLockObj)

@@ -2,10 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Client.Options;
-using MQTTnet.Client.Receiving;
+using MQTTnet.Protocol;
 using CentralControlApi.Helper;
 using Microsoft.EntityFrameworkCore;
 using MySql;
@@ -65,14 +62,14 @@ namespace CentralControlApi.Client
         {
             try
             {
-                MqttFactory mf = new MqttFactory();
+                MqttClientFactory mf = new MqttClientFactory();
                 mqttClient = mf.CreateMqttClient();
                 var options = new MqttClientOptionsBuilder()
                                 .WithTcpServer("127.0.0.1", 1884)//IP地址与端口
                                 .WithCredentials("YOUR_MQTT_USERNAME", "YOUR_MQTT_PASSWORD")//用户名与密码
                                 .WithClientId(CLIENTID)
                                 .Build();
-                mqttClient.UseDisconnectedHandler(async e =>
+                mqttClient.DisconnectedAsync += async e =>
                 {
                     await Task.Delay(TimeSpan.FromSeconds(5));
                     try
@@ -85,11 +82,11 @@ namespace CentralControlApi.Client
 
                     }
                     return;
-                });
-                mqttClient.UseApplicationMessageReceivedHandler(e =>
+                };
+                mqttClient.ApplicationMessageReceivedAsync += async e =>
                 {
                     ServerReply?.Invoke(this, e);
-                });
+                };
                 await mqttClient.ConnectAsync(options);
                 Subscribe("/SystemCommand/Stop");//订阅服务端配置修改指令
             }
@@ -113,7 +110,7 @@ namespace CentralControlApi.Client
 
             if (!mqttClient.IsConnected) return;
 
-            await mqttClient.SubscribeAsync(new TopicFilterBuilder().WithTopic(topic).Build());
+            await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
         }
 
         /// <summary>
@@ -153,7 +150,7 @@ namespace CentralControlApi.Client
                 var msg = new MqttApplicationMessageBuilder()
                     .WithTopic(topic)
                     .WithPayload(message)
-                    .WithExactlyOnceQoS()
+                    .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                     .WithRetainFlag(Retain)
                     .Build();
                 await mqttClient.PublishAsync(msg);
@@ -183,7 +180,7 @@ namespace CentralControlApi.Client
                 var msg = new MqttApplicationMessageBuilder()
                     .WithTopic(topic)
                     .WithPayload(message)
-                    .WithExactlyOnceQoS()
+                    .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                     .WithRetainFlag(Retain)
                     .Build();
                 await mqttClient.PublishAsync(msg);

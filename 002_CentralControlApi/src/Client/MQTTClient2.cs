@@ -2,10 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Client.Options;
-using MQTTnet.Client.Receiving;
+using MQTTnet.Protocol;
 using CentralControlApi.Helper;
 using Microsoft.EntityFrameworkCore;
 using MySql;
@@ -64,14 +61,14 @@ namespace CentralControlApi.Client
         {
             try
             {
-                MqttFactory mf = new MqttFactory();
+                MqttClientFactory mf = new MqttClientFactory();
                 mqttClient = mf.CreateMqttClient();
                 var options = new MqttClientOptionsBuilder()
                                 .WithTcpServer("127.0.0.1", 1885)//IP地址与端口
                                 .WithCredentials("YOUR_MQTT_USERNAME", "YOUR_MQTT_PASSWORD")//用户名与密码
                                 .WithClientId("MQTT2_milerel@123_" + Guid.NewGuid().ToString().Substring(0, 5))
                                 .Build();
-                mqttClient.UseDisconnectedHandler(async e =>
+                mqttClient.DisconnectedAsync += async e =>
                 {
                     await Task.Delay(TimeSpan.FromSeconds(5));
                     try
@@ -84,10 +81,10 @@ namespace CentralControlApi.Client
 
                     }
                     return;
-                });
-                mqttClient.UseApplicationMessageReceivedHandler(e =>
+                };
+                mqttClient.ApplicationMessageReceivedAsync += async e =>
                 {
-                });
+                };
                 await mqttClient.ConnectAsync(options);
             }
             catch (System.Exception ex)
@@ -110,7 +107,7 @@ namespace CentralControlApi.Client
 
             if (!mqttClient.IsConnected) return;
 
-            await mqttClient.SubscribeAsync(new TopicFilterBuilder().WithTopic(topic).Build());
+            await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
         }
 
         /// <summary>
@@ -150,7 +147,7 @@ namespace CentralControlApi.Client
                 var msg = new MqttApplicationMessageBuilder()
                     .WithTopic(topic)
                     .WithPayload(message)
-                    .WithExactlyOnceQoS()
+                    .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                     .WithRetainFlag(Retain)
                     .Build();
                 await mqttClient.PublishAsync(msg);
@@ -180,7 +177,7 @@ namespace CentralControlApi.Client
                 var msg = new MqttApplicationMessageBuilder()
                     .WithTopic(topic)
                     .WithPayload(message)
-                    .WithExactlyOnceQoS()
+                    .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                     .WithRetainFlag(Retain)
                     .Build();
                 await mqttClient.PublishAsync(msg);

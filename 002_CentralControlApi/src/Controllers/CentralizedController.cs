@@ -1,6 +1,6 @@
 using CentralControlApi.Client;
-using CentralControlApi.DTOs.CentralizedDTOs;
-using CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.CentralizedDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
 using Microsoft.AspNetCore.Cors;

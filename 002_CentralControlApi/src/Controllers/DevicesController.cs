@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CentralControlApi.DTOs.DeviceDTOs;
+using static CentralControlApi.DTOs.DeviceDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
 using Microsoft.AspNetCore.Cors;
@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MySql;
 using MySql.Models;
-using CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
 using System.Diagnostics;
 
 namespace CentralControlApi.Controllers

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CentralControlApi.DTOs.CommonDTOs;
-using CentralControlApi.DTOs.ElectrovalenceDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.ElectrovalenceDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
 using Microsoft.AspNetCore.Cors;

@@ -1,6 +1,6 @@
 using CentralControlApi.Client;
-using CentralControlApi.DTOs.CommonDTOs;
-using CentralControlApi.DTOs.GPRSDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.GPRSDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
 using MySql;
@@ -111,8 +111,8 @@ namespace CentralControlApi.Controllers
                     }
 
                     //所有该MAC下的设备code全部改为新的MAC[将所有涉及到该MAC的进行替换，无用数据也一并替换]
-                    string currentMac = CommonHelper.ImeiToMac(currentImei);
-                    string newMac = CommonHelper.ImeiToMac(newImei);
+                    string currentMac = CentralParse.Helper.CommonHelper.ImeiToMac(currentImei);
+                    string newMac = CentralParse.Helper.CommonHelper.ImeiToMac(newImei);
 
                     // Device codes are stored as "<mac>-<suffix>", so matching on the MAC plus the
                     // dash keeps a MAC that is only a prefix of a longer one from being rewritten.

@@ -1,5 +1,5 @@
-using CentralControlApi.DTOs.CommonDTOs;
-using CentralControlApi.DTOs.GroupDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.GroupDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
 using MySql;

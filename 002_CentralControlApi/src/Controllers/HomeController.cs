@@ -1,14 +1,10 @@
-using CentralControlApi.DTOs.CommonDTOs;
-using CentralControlApi.DTOs.HomeDTOs;
-using CentralControlApi.DTOs.PublicDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.HomeDTOs;
+using static CentralControlApi.DTOs.PublicDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
-using CentralControlApi.MqttModels.MqttModels;
-using CentralControlApi.MqttServer.Devices;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Mvc;
-using MQTTnet.Protocol;
-using MQTTnet.Server;
 using MySql;
 using MySql.Models;
 using System;

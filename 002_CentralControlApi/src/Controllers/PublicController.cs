@@ -1,5 +1,5 @@
-using CentralControlApi.DTOs.CommonDTOs;
-using CentralControlApi.DTOs.PublicDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.PublicDTOs;
 using CentralControlApi.Filter;
 using CentralControlApi.Helper;
 using Microsoft.AspNetCore.Cors;

@@ -1,6 +1,6 @@
 using CentralControlApi.DTOs;
-using CentralControlApi.DTOs.CommonDTOs;
-using CentralControlApi.DTOs.UserDTOs;
+using static CentralControlApi.DTOs.CommonDTOs;
+using static CentralControlApi.DTOs.UserDTOs;
 using CentralControlApi.Filter;
 using AESCore;
 using System;
