@@ -1,4 +1,4 @@
-using CommonLib;
+using CentralParse.Helper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,12 +1,9 @@
-using CentralController.Converters;
 using CentralController.Models;
 using CentralController.Models.CustomExceptionModel;
-using CentralController.Models.ProcessModel;
 using CentralController.Services;
-using CommonLib;
+using CentralParse.Helper;
 using EncryptLib;
 using GalaSoft.MvvmLight.CommandWpf;
-using Hardcodet.Wpf.TaskbarNotification;
 using System;
 using System.Windows;
 using System.Windows.Input;

@@ -1,6 +1,6 @@
 using AuthorLib;
 using CentralController.Models.CustomExceptionModel;
-using CommonLib;
+using CentralParse.Helper;
 using LogSaver;
 using System;
 using static AuthorLib.AuthorHelper;

@@ -1,0 +1,9 @@
+using System;
+
+namespace CentralController.Models.CustomExceptionModel
+{
+    public class RegisterException : Exception
+    {
+        public RegisterException(string message) : base(message) { }
+    }
+}
