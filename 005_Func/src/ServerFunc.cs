@@ -67,6 +67,11 @@ namespace Func
             ScheduleFunc.GetInstance().UpdateScheduleTask -= Schedule_UpdateScheduleTask;
             ScheduleFunc.GetInstance().CancleScheduleTask -= Schedule_CancleScheduleTask;
             bool stopped = ScheduleFunc.GetInstance().Stop() & CronFunc.GetInstance().Stop() & CentralFunc.GetInstance().Stop();
+            if (MQTTClient.mqttClient != null)
+            {
+                MQTTClient.GetInstance("").Disconnect();
+                System.Threading.SpinWait.SpinUntil(() => MQTTClient.mqttClient == null, 5000);
+            }
             if (_server != null)
             {
                 _server.NewMQTTMessage -= Server_NewMQTTMessage;
@@ -74,10 +79,6 @@ namespace Func
                 _server.NewCentralizedActive -= Server_NewCentralizedActive;
                 _server.Disconnect();
                 _server = null;
-            }
-            if (MQTTClient.mqttClient != null)
-            {
-                MQTTClient.GetInstance("").Disconnect();
             }
             _parser?.Close(DateTime.Now);
             return stopped;

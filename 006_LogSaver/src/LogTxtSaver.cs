@@ -34,7 +34,7 @@ namespace LogSaver
         {
             // The date folder is fixed when the instance is built, so a long-running process keeps
             // writing under its start date.
-            _saveDir = Environment.CurrentDirectory + "\\Log\\" + DateTime.Now.ToString("yyyy-MM-dd");
+            _saveDir = Path.Combine(Environment.CurrentDirectory, "Log", DateTime.Now.ToString("yyyy-MM-dd"));
         }
 
         public LogTxtSaver(string saveDir)
@@ -135,7 +135,7 @@ namespace LogSaver
 
             // Example: "Log 2024-03-05 14_07_09.txt"; underscores replace colons, which Windows
             // disallows in file names.
-            return string.Format("{0}\\Log {1}.txt", _saveDir, DateTime.Now.ToString("yyyy-MM-dd HH_mm_ss"));
+            return Path.Combine(_saveDir, string.Format("Log {0}.txt", DateTime.Now.ToString("yyyy-MM-dd HH_mm_ss")));
         }
     }
 }
