@@ -510,7 +510,7 @@ namespace CentralParse.Sys
                     }
                     // The acknowledgement is a weighted sum of the platform address bytes with
                     // weights 2,4,9,7,6,3,7, sent as 2 bytes high byte first.
-                    byte[] systemAddress = CommonHelper.HexStringToByteArray("01020304050607");
+                    byte[] systemAddress = CommonHelper.HexStringToByteArray("01020304050607").Reverse().ToArray();
                     //检查系统机器码是否正确
                     if (systemAddress.Length < 7)
                     {
