@@ -117,7 +117,7 @@ namespace Central.Tests
         public static async Task<TestClient> Connect(string user, string password, params string[] topics)
         {
             var client = new TestClient(new MqttClientFactory().CreateMqttClient());
-            await client.Client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1884)
+            client.Result = await client.Client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1884)
                 .WithCredentials(user, password).WithClientId("test_" + Guid.NewGuid().ToString("N")).Build());
             foreach (string topic in topics)
             {
@@ -133,6 +133,7 @@ namespace Central.Tests
     public class TestClient : IDisposable
     {
         public readonly IMqttClient Client;
+        public MqttClientConnectResult Result;
         public readonly ConcurrentQueue<(string Topic, byte[] Payload)> Received = new ConcurrentQueue<(string, byte[])>();
 
         public TestClient(IMqttClient client)
@@ -163,7 +164,7 @@ namespace Central.Tests
 
         public void Dispose()
         {
-            Client.DisconnectAsync().Wait();
+            if (Client.IsConnected) Client.DisconnectAsync().Wait();
             Client.Dispose();
         }
     }
