@@ -114,6 +114,65 @@ namespace Central.Tests
             return r;
         }
 
+        /// <summary>
+        /// Writes a gateway's billing record file for one month: IduElec rows (port, sys, unit from 0,
+        /// cap, start, self, running, standby, error) and IduRunning rows (port, sys, unit from 0, time,
+        /// power, mode, set, amb, fan, error).
+        /// </summary>
+        public static void WriteRecords(string imei, DateTime month, (int, int, int, int, DateTime, int, int, int, int)[] elecs,
+            (int, int, int, DateTime, int, int, int, int, int, int)[] runnings)
+        {
+            string dir = Path.Combine(BillingFolder, imei);
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "BILLINGRECORD_" + month.ToString("yyyy.MM") + ".DB");
+            File.Delete(file);
+            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file + ";Pooling=False"))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = "CREATE TABLE IduElec (PortNum INT, SystemNum INT, IndoorNum INT, MachID TEXT, IduCap INT, StartTime TEXT, EndTime TEXT, RunningElec INT, StandbyElec INT, ErrElec INT, SelfElec INT);" +
+                    "CREATE TABLE IduRunning (PortNum INT, SystemNum INT, IndoorNum INT, MachID TEXT, Time TEXT, Power INT, Mode INT, SetTemp INT, AmbTemp INT, Fan INT, Heat INT, Pump INT, EXV INT, CommErr INT, IduErr INT);";
+                command.ExecuteNonQuery();
+                foreach (var e in elecs)
+                {
+                    command.CommandText = "INSERT INTO IduElec VALUES ($p, $s, $u, 'M', $cap, $st, $et, $run, $stb, $err, $self)";
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("$p", e.Item1); command.Parameters.AddWithValue("$s", e.Item2);
+                    command.Parameters.AddWithValue("$u", e.Item3); command.Parameters.AddWithValue("$cap", e.Item4);
+                    command.Parameters.AddWithValue("$st", e.Item5.ToString("yyyy-MM-dd HH:mm:ss"));
+                    command.Parameters.AddWithValue("$et", e.Item5.AddMinutes(5).ToString("yyyy-MM-dd HH:mm:ss"));
+                    command.Parameters.AddWithValue("$self", e.Item6); command.Parameters.AddWithValue("$run", e.Item7);
+                    command.Parameters.AddWithValue("$stb", e.Item8); command.Parameters.AddWithValue("$err", e.Item9);
+                    command.ExecuteNonQuery();
+                }
+                foreach (var r in runnings)
+                {
+                    command.CommandText = "INSERT INTO IduRunning VALUES ($p, $s, $u, 'M', $t, $pw, $m, $set, $amb, $fan, 0, 0, 0, 0, $err)";
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("$p", r.Item1); command.Parameters.AddWithValue("$s", r.Item2);
+                    command.Parameters.AddWithValue("$u", r.Item3); command.Parameters.AddWithValue("$t", r.Item4.ToString("yyyy-MM-dd HH:mm:ss"));
+                    command.Parameters.AddWithValue("$pw", r.Item5); command.Parameters.AddWithValue("$m", r.Item6);
+                    command.Parameters.AddWithValue("$set", r.Item7); command.Parameters.AddWithValue("$amb", r.Item8);
+                    command.Parameters.AddWithValue("$fan", r.Item9); command.Parameters.AddWithValue("$err", r.Item10);
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A gateway with devices at the given port-sys-unit numbers (from 1); gives their ids by code.
+        /// </summary>
+        public static Dictionary<string, string> Gateway(string imei, params (int, int, int)[] units)
+        {
+            string mac = CommonHelper.ImeiToMac(imei);
+            MySqlHelper.SaveGPRS(imei, mac, null);
+            foreach (var u in units)
+            {
+                MySqlHelper.SaveDevices(mac + "-" + u.Item1 + "-" + u.Item2 + "-" + u.Item3, mac, u.Item1, u.Item2, u.Item3);
+            }
+            return MySqlHelper.GetDevicesByImei(imei).ToDictionary(x => x.DevCode, x => x.DevId);
+        }
+
         public static async Task<TestClient> Connect(string user, string password, params string[] topics)
         {
             var client = new TestClient(new MqttClientFactory().CreateMqttClient());
