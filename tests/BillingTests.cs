@@ -12,9 +12,9 @@ namespace Central.Tests
     [Collection("Central")]
     public class BillingTests
     {
-        private static readonly DateTime St = new DateTime(2024, 3, 5, 8, 0, 0);
+        internal static readonly DateTime St = new DateTime(2024, 3, 5, 8, 0, 0);
 
-        private static void Tariffs(params (int, int, double)[] details)
+        internal static void Tariffs(params (int, int, double)[] details)
         {
             TestEnv.Sql("DELETE FROM ElectrovalenceDetails");
             foreach (var d in details)
@@ -27,7 +27,7 @@ namespace Central.Tests
         /// Units 1 and 2 valid, 3 public, 4 invalid, 5 without a device row; unit 1 has a charging user
         /// and a group.
         /// </summary>
-        private static (string mac, List<string> codes) System()
+        internal static (string mac, List<string> codes) System()
         {
             string imei = TestEnv.NewImei(), mac = CommonHelper.ImeiToMac(imei);
             var ids = TestEnv.Gateway(imei, (1, 1, 1), (1, 1, 2), (1, 1, 3), (1, 1, 4));
