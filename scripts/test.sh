@@ -3,7 +3,7 @@
 # on the test database central_test), then the solution build, then the xunit project.
 set -e
 cd "$(dirname "$0")/.."
-CENTRAL_DB_NAME=central_test bash scripts/mariadb.sh
+CENTRAL_DB_NAME=central_test CENTRAL_DB_FRESH=1 bash scripts/mariadb.sh
 export CENTRAL_MYSQL="server=127.0.0.1;port=3306;database=central_test;user=central;password=central"
 dotnet build Central.sln
 dotnet test tests/Central.Tests.csproj --no-build "$@"

@@ -286,6 +286,10 @@ namespace CentralControlApi.Controllers
             var startDate = Convert.ToDateTime(st);
             var endDate = Convert.ToDateTime(et);
 
+            foreach (var r in _runnings(id, startDate, endDate))
+            {
+                models.Add(new DataModel { t = r.Time, sw = r.Power, mode = r.Mode, wind = (int)r.Fan, amb = (int)r.AmbTemp, set = (int)r.SetTemp, err = r.IduErr.ToString() });
+            }
             return models;
         }
 
@@ -307,7 +311,24 @@ namespace CentralControlApi.Controllers
             var startDate = Convert.ToDateTime(st);
             var endDate = Convert.ToDateTime(et);
 
+            foreach (var r in _runnings(id, startDate, endDate))
+            {
+                models.Add(new SwitchModel { t = r.Time, sw = r.Power });
+            }
             return models;
+        }
+
+        /// <summary>
+        /// The device's running records in its gateway's billing record files.
+        /// </summary>
+        private List<Sqlite.Models.IduRunning> _runnings(string id, DateTime st, DateTime et)
+        {
+            var dev = _dbContext.Alldeviceviews.Where(x => x.DevId == id).FirstOrDefault();
+            if (dev == null || dev.PortNum == null || dev.SysNum == null)
+            {
+                return new List<Sqlite.Models.IduRunning>();
+            }
+            return Sqlite.SqliteHelper.GetIduRunningList(st, et, dev.Imei, dev.PortNum.Value, dev.SysNum.Value, dev.DevNum - 1);
         }
         #endregion
     }

@@ -298,15 +298,21 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public double Consumption(string id, string st, string et)
         {
-            Random mRandom_int = new Random();
-            Random mRandom_nextdouble = new Random();
-            int int_num = mRandom_int.Next(0, 99);
-            double double_num = mRandom_nextdouble.NextDouble();
-            double vdd_num = int_num + double_num;
             DateTime startTime = Convert.ToDateTime(st);
             DateTime endTime = Convert.ToDateTime(et);
 
-            return vdd_num;
+            User user = _dbContext.Users.Where(x => x.Id.Equals(id)).FirstOrDefault();
+            if (user == null)
+            {
+                return 0;
+            }
+            var elects = _dbContext.DeviceElects.Where(de => de.Time >= startTime && de.Time < endTime);
+            if (user.Role > 1 && user.Allocation != "all")
+            {
+                var devIDs = _dbContext.UserDevices.Where(ud => ud.UserId == id).Select(ud => ud.DevId);
+                elects = elects.Where(de => devIDs.Contains(de.DevId));
+            }
+            return elects.Select(de => de.ElectValue).Sum();
         }
 
         [EnableCors("AllowAllDomain")]
