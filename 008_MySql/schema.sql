@@ -1,10 +1,10 @@
 -- Schema of the central database (MariaDB): a table per entity of MySql.Models, the view behind
 -- Alldeviceviews, and the accounts the MQTT clients log in with. Safe to load again.
-CREATE TABLE IF NOT EXISTS Users (Id VARCHAR(64) PRIMARY KEY, Code VARCHAR(128), Role INT NOT NULL DEFAULT 0,
+CREATE TABLE IF NOT EXISTS Users (Id VARCHAR(64) PRIMARY KEY, Code VARCHAR(255), Role INT NOT NULL DEFAULT 0,
   Password VARCHAR(128), Name VARCHAR(128), CreateTime DATETIME(6) NOT NULL, Status INT NOT NULL DEFAULT 0,
   UpdateTime DATETIME(6), Contact VARCHAR(128), Phone VARCHAR(64), Allocation VARCHAR(64), WebLogin INT,
   PrePay INT, Balance DOUBLE, Charging INT, Remark TEXT);
-CREATE TABLE IF NOT EXISTS UserParents (Id VARCHAR(64) PRIMARY KEY, UserId VARCHAR(64), ParentId VARCHAR(64));
+CREATE TABLE IF NOT EXISTS UserParents (Id VARCHAR(64) PRIMARY KEY, UserId VARCHAR(64), ParentId TEXT);
 CREATE TABLE IF NOT EXISTS BalanceWarns (Id VARCHAR(64) PRIMARY KEY, UserId VARCHAR(64), Value DOUBLE NOT NULL);
 CREATE TABLE IF NOT EXISTS Gprs (Id VARCHAR(64) PRIMARY KEY, Imei VARCHAR(64), Gprs VARCHAR(64), Name VARCHAR(128),
   Status VARCHAR(32), PortType VARCHAR(32));
