@@ -74,7 +74,8 @@ namespace Central.Tests
             if (body != null) request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             var response = _http.SendAsync(request).Result;
             string text = response.Content.ReadAsStringAsync().Result;
-            return (response.StatusCode, text.Length > 0 ? JToken.Parse(text) : null, response);
+            bool json = response.Content.Headers.ContentType?.MediaType == "application/json";
+            return (response.StatusCode, json ? JToken.Parse(text) : new JValue(text), response);
         }
 
         public (HttpStatusCode status, JToken body) Get(string path, string token)

@@ -134,6 +134,7 @@ namespace CentralControlApi.Controllers
                             GroupId = findGroup.Id,
                             Position = "0,0,0"
                         });
+                        _dbContext.SaveChanges();
 
                         devNames.Add(findDevice.Name);
                     }
