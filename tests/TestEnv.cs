@@ -40,7 +40,11 @@ namespace Central.Tests
             Environment.SetEnvironmentVariable("CENTRAL_AES_KEY", "central-tests-key");
             Directory.CreateDirectory(BillingFolder);
             ServerFunc.GetInstance().Start();
-            using (var probe = Connect("<MQTT_USERNAME>", "<MQTT_PASSWORD>").Result) { }
+            WaitFor(() =>
+            {
+                try { using (var probe = Connect("<MQTT_USERNAME>", "<MQTT_PASSWORD>").Result) return probe.Client.IsConnected; }
+                catch (Exception) { return false; }
+            }, 15000);
             WaitFor(() => MQTT.MQTTClient.mqttClient?.IsConnected == true, 15000);
         }
 
