@@ -41,12 +41,11 @@ namespace Central.Tests
         }
 
         [Fact]
-        public void CrcIsThePlainCrc8()
+        public void HeartbeatAndAcknowledgementAsBytesOnTheWire()
         {
-            byte[] check = Encoding.ASCII.GetBytes("123456789").Concat(new byte[] { 0xF4 }).ToArray();
-            Assert.True(CrcCheckHelper.Crc8Check(check));
-            check[3] ^= 1;
-            Assert.False(CrcCheckHelper.Crc8Check(check));
+            byte[] heartbeat = Convert.FromHexString("5A5A0706050403020161234567890123000150" + "8B");
+            Parse("861234567890123", heartbeat);
+            Assert.Equal(Convert.FromHexString("5A5A6123456789012307060504030201000350" + "00A2" + "8E"), _sent.Single().To5AFrame().Content.FrameBytes);
         }
 
         [Fact]
