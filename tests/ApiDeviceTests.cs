@@ -22,7 +22,6 @@ namespace Central.Tests
         }
 
         private static string[] Strings(JToken list) => list.Select(x => (string)x).ToArray();
-        private static string[] Values(JToken list, string name) => list.Select(x => (string)Field(x, name)).ToArray();
 
         [Fact]
         public void DevicesAreListedPerRoleAllocatedRenamedAndReadFromTheRecordFiles()

@@ -99,5 +99,10 @@ namespace Central.Tests
         }
 
         public static bool Ok(JToken result) => (bool)Field(result, "success");
+
+        /// <summary>
+        /// One field of every item of a list result.
+        /// </summary>
+        public static string[] Values(JToken list, string name) => list.Select(x => (string)Field(x, name)).ToArray();
     }
 }

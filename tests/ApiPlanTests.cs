@@ -24,8 +24,6 @@ namespace Central.Tests
             _admin = _api.Token(User(1).code);
         }
 
-        private static string[] Values(JToken list, string name) => list.Select(x => (string)Field(x, name)).ToArray();
-
         private JToken Group(string id) => _api.Get("/api/Group/Get", _admin).body.SingleOrDefault(x => (string)Field(x, "id") == id);
 
         private string NewGroup(string parent, string name)

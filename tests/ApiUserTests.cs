@@ -20,8 +20,6 @@ namespace Central.Tests
             _api = api;
         }
 
-        private static string[] Ids(JToken list) => list.Select(x => (string)Field(x, "id")).ToArray();
-
         [Fact]
         public void LoginIssuesTokensAndTheFilterChecksThem()
         {
@@ -60,10 +58,10 @@ namespace Central.Tests
             string parentToken = _api.Token("p" + adminId);
             string childId = (string)Field(_api.Post("/api/User/New", new { Code = "c" + adminId, MStr = "pw", Name = "Child", Role = 0, WebLogin = 1 }, parentToken).body, "result");
             string otherId = (string)Field(_api.Post("/api/User/New", new { Code = "o" + adminId, MStr = "pw", Name = "Other", Role = 3 }, adminToken).body, "result");
-            Assert.Equal(new[] { childId }, Ids(_api.Get("/api/User/List", parentToken).body));
+            Assert.Equal(new[] { childId }, Values(_api.Get("/api/User/List", parentToken).body, "id"));
             var adminList = _api.Get("/api/User/List", adminToken).body;
-            Assert.Contains(parentId, Ids(adminList));
-            Assert.Contains(childId, Ids(adminList));
+            Assert.Contains(parentId, Values(adminList, "id"));
+            Assert.Contains(childId, Values(adminList, "id"));
             Assert.Equal(99, (int)Field(adminList.First(x => (string)Field(x, "id") == childId), "role"));
 
             Assert.True(Ok(_api.Post("/api/User/Save", new { ID = childId, Name = "Renamed", Role = 1, Allocation = "all" }, parentToken).body));
@@ -80,7 +78,7 @@ namespace Central.Tests
             Assert.Empty(_api.Get("/api/User/List", parentToken).body);
             Assert.False(MySqlHelper.LoginCheck("c" + adminId, "new"));
             Assert.False(Ok(_api.Post("/api/User/Delete", new { ID = "missing" }, parentToken).body));
-            Assert.DoesNotContain(otherId, Ids(_api.Get("/api/User/List", parentToken).body));
+            Assert.DoesNotContain(otherId, Values(_api.Get("/api/User/List", parentToken).body, "id"));
         }
 
         [Fact]
