@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Central.Tests
@@ -89,6 +90,33 @@ namespace Central.Tests
             System.Threading.Thread.Sleep(500);
             MQTTClient.GetInstance("").Publish("/SystemCommand/Stop", "stop");
             Assert.True(TestEnv.WaitFor(() => replies.Contains("/SystemCommand/Stop=stop")));
+        }
+
+        /// <summary>
+        /// The window's Closed handler stops the server on the UI thread, and Stop waits for the
+        /// client to clear: Disconnect must finish without that (here never running) thread.
+        /// </summary>
+        [Fact]
+        public void ClientDisconnectDoesNotWaitForTheCallersThread()
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            try
+            {
+                MQTTClient.GetInstance("").Disconnect();
+                Assert.True(TestEnv.WaitFor(() => MQTTClient.mqttClient == null, 3000));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+                MQTTClient.GetInstance("");
+                TestEnv.WaitFor(() => MQTTClient.mqttClient?.IsConnected == true, 15000);
+            }
+        }
+
+        private class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
         }
     }
 }

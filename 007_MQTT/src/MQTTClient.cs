@@ -204,10 +204,12 @@ namespace MQTT
 
         /// <summary>
         /// Clearing _instance lets the next GetInstance build a fresh client and connection.
+        /// The rest runs off the caller's thread, so a caller waiting for mqttClient to clear
+        /// (ServerFunc.Stop on the window's thread) does not wait on itself.
         /// </summary>
         public async void Disconnect()
         {
-            await mqttClient.DisconnectAsync();
+            await mqttClient.DisconnectAsync().ConfigureAwait(false);
             mqttClient.Dispose();
             mqttClient = null;
             lock (_createLockObj)
