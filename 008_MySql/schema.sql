@@ -51,3 +51,6 @@ LEFT JOIN Gprs g ON g.Id = p.GprsId;
 INSERT IGNORE INTO Users (Id, Code, Role, Password, Name, CreateTime, Status, Allocation, WebLogin)
 VALUES ('mqtt-central', '<MQTT_USERNAME>', 0, '<MQTT_PASSWORD>', 'MQTT central client', NOW(6), 1, 'all', 0),
        ('mqtt-webapi', 'YOUR_MQTT_USERNAME', 0, 'YOUR_MQTT_PASSWORD', 'MQTT web API client', NOW(6), 1, 'all', 0);
+-- The first web administrator: code admin, password stored as the API stores it (lowercase hex MD5, here of "admin").
+INSERT IGNORE INTO Users (Id, Code, Role, Password, Name, CreateTime, Status, Allocation, WebLogin)
+VALUES ('web-admin', 'admin', 0, '21232f297a57a5a743894a0e4a801fc3', 'Administrator', NOW(6), 1, 'all', 1);

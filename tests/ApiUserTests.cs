@@ -25,7 +25,7 @@ namespace Central.Tests
         {
             var (id, code) = User(2);
             var (_, noWeb) = User(2, webLogin: 0);
-            string token = _api.Token(code);
+            string token = _api.Token("admin", CentralControlApi.Helper.CommonHelper.MD5("admin"));
             Assert.Equal(HttpStatusCode.OK, _api.Get("/api/User/List", token).status);
 
             Assert.Equal("500.incorrect_password", (string)Field(_api.Login(code, "wrong"), "result"));
