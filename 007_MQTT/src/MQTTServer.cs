@@ -99,7 +99,7 @@ namespace MQTT
                 // several filters is handled by the earliest one.
                 mqttServer.InterceptingPublishAsync += async (e) =>
                 {
-                    if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/d2s/01_0012_01/#") == MqttTopicFilterCompareResult.IsMatch)
+                    if (IsMatch(e.ApplicationMessage.Topic, "/d2s/01_0012_01/#"))
                     {
                         // Drops the prefix and removes all remaining slashes, so
                         // "/d2s/01_0012_01/123/45" gives Imei "12345".
@@ -111,137 +111,137 @@ namespace MQTT
                             Payload = e.ApplicationMessage.Payload.ToArray()
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Data/HeartBeat/#") == MqttTopicFilterCompareResult.IsMatch ||
-                        MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Data/Reply/#") == MqttTopicFilterCompareResult.IsMatch ||
-                        MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/s2d/01_0012_01/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Data/HeartBeat/#") ||
+                        IsMatch(e.ApplicationMessage.Topic, "/Data/Reply/#") ||
+                        IsMatch(e.ApplicationMessage.Topic, "/s2d/01_0012_01/#"))
                     {
                         //DO NOTHING
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Subscribe/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Subscribe/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Subscribe",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Schedule/Control/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Schedule/Control/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Schedule",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Centralized/Control/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Centralized/Control/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Centralized",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Centralized/Active/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Centralized/Active/#"))
                     {
                         // Raises NewCentralizedActive with only the decoded payload; the topic is
                         // not passed on.
-                        NewCentralizedActive(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray()));
+                        NewCentralizedActive(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Control/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Control/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Control",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Server/Updated/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Server/Updated/#"))
                     {
                         //DO NOTHING
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Charge/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Charge/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Charge",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Unallocated/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Unallocated/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Unallocated",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/DevStatus/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/DevStatus/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "DevStatus",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/ConnType/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/ConnType/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "ConnType",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/PowerConfig/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/PowerConfig/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "PowerConfig",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/Meter/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Meter/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "Meter",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/DevData/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/DevData/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "DevData",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/RefreshDB/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/RefreshDB/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "RefreshDB",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
-                    else if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, "/Client/RemoveGPRS/#") == MqttTopicFilterCompareResult.IsMatch)
+                    else if (IsMatch(e.ApplicationMessage.Topic, "/Client/RemoveGPRS/#"))
                     {
                         NewMQTTApi.Invoke(this, new MQTTApiModel
                         {
                             Type = "RemoveGPRS",
                             Topic = e.ApplicationMessage.Topic,
-                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload.ToArray())
+                            Content = Encoding.UTF8.GetString(e.ApplicationMessage.Payload)
                         });
                     }
                 };
@@ -260,6 +260,11 @@ namespace MQTT
             {
 
             }
+        }
+
+        private static bool IsMatch(string topic, string filter)
+        {
+            return MqttTopicFilterComparer.Compare(topic, filter) == MqttTopicFilterCompareResult.IsMatch;
         }
 
         private static async Task MqttServer_SubscribedTopic(ClientSubscribedTopicEventArgs e)
