@@ -1,7 +1,6 @@
 using AESCore;
 using System;
 using Microsoft.AspNetCore.Http;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace CentralControlApi.Helper
