@@ -115,6 +115,9 @@ namespace Central.Tests
             Assert.Equal(17.25, PowerPricingHelper.计算内机分摊电量(idus, 1, "共用电表", 9, 40, 10, 5, 8), 6);
             Assert.Equal(17, PowerPricingHelper.计算内机分摊电量(idus, 1, "生活用电", 9, 40, 10, 5, 8), 6);
             Assert.Equal(20, PowerPricingHelper.计算内机分摊电量(idus, 1, "独立电表", 9, 40, 10, 5, 8), 6);
+            var off = idus.Select(i => new InduModel { 内机号 = i.内机号, 额定容量 = i.额定容量, 需要分摊 = i.需要分摊 }).ToList();
+            Assert.Equal(7, PowerPricingHelper.计算内机分摊电量(off, 1, "生活用电", 9, 40, 10, 5, 8), 6);
+            Assert.Equal(7, PowerPricingHelper.计算内机分摊电量(off, 1, "独立电表", 9, 40, 10, 5, 8), 6);
         }
     }
 }

@@ -226,9 +226,7 @@ namespace Calculation
                 总运行能力 += indu.运行能力;
                 idusAllRunElec += indu.运行电量;
             }
-            // There is no zero guard here. When the total run capability is 0, this gives NaN or
-            // infinity.
-            能力分配比例 = 当前机组额定运行能力 / 总运行能力;
+            能力分配比例 = 总运行能力 > 0 ? 当前机组额定运行能力 / 总运行能力 : 0;
             蒸发器面积比 = 总额定容量 > 0 ? 当前机组额定容量 / 总额定容量 : 0;
             待机电量 = 系统待机电量 * 蒸发器面积比;
             故障电量 = 系统故障电量 * 蒸发器面积比;
@@ -245,8 +243,7 @@ namespace Calculation
             }
             else
             {
-                // Divides by idusAllRunElec with no zero guard.
-                内机分摊电费 = 内机表计电量 * 当前机组运行电量 / idusAllRunElec;
+                内机分摊电费 = idusAllRunElec > 0 ? 内机表计电量 * 当前机组运行电量 / idusAllRunElec : 0;
                 运行电量 = 系统运行电量 * 能力分配比例;
             }
             if (needApportion)
