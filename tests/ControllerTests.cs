@@ -35,6 +35,10 @@ namespace Central.Tests
                     Assert.Contains("mainwindow.baml", names);
                 }
             }
+            var nodes = System.Reflection.Assembly.LoadFrom(dll).GetType("CentralController.Models.INodes");
+            dynamic a = System.Activator.CreateInstance(nodes), b = System.Activator.CreateInstance(nodes);
+            a.Num = b.Num = 3;
+            Assert.Equal(0, (int)a.CompareTo(b));
         }
     }
 }

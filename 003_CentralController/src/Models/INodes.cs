@@ -201,12 +201,13 @@ namespace CentralController.Models
         /// <returns></returns>
         public int CompareTo(INodes node)
         {
-            // Returns 1 only when this Num is greater. An equal Num returns -1, so the result is
-            // never 0, and a null node throws.
+            // Orders by Num; an equal Num returns 0, and a null node throws.
             if (this.Num > node.Num)
                 return 1;
-            else
+            else if (this.Num < node.Num)
                 return -1;
+            else
+                return 0;
         }
         /// <summary>
         /// 添加子节点

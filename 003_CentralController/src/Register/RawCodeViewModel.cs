@@ -238,11 +238,12 @@ namespace CentralController.Register
         {
             // ECC level Q lets the code still be read with roughly a quarter of its modules
             // damaged.
-            var qrcode = new QRCodeGenerator().CreateQrCode(_rawCode, QRCodeGenerator.ECCLevel.Q);
-            var code = new QRCode(qrcode);
+            using var generator = new QRCodeGenerator();
+            using var qrcode = generator.CreateQrCode(_rawCode, QRCodeGenerator.ECCLevel.Q);
+            using var code = new QRCode(qrcode);
             // Draws 5 pixels per module, black on white, with the quiet zone. No icon is passed,
             // so the icon size 15 and border 6 have no effect.
-            var bitMap = code.GetGraphic(5, Color.Black, Color.White, null, 15, 6, true);
+            using var bitMap = code.GetGraphic(5, Color.Black, Color.White, null, 15, 6, true);
             // ShowDialog blocks until the QR window is closed.
             var window = new TwoDCodeWindow(ConvertBitmapToBitmapImage(bitMap));
             window.ShowDialog();
