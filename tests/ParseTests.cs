@@ -138,7 +138,7 @@ namespace Central.Tests
                 Type = "s",
                 Imei = "IMEI",
                 Codes = new List<string> { "GW-2-10-9", "GW-2-10-64", "GW-1-1", "GW-9-1-1", "GW-1-17-1" },
-                Controls = new List<string> { "Switch:1", "SetTem:260", "Mode:x" }
+                Controls = new List<string> { "Switch:1", "SetTem:260", "Mode:x", "Fan:3" }
             });
             Assert.Equal(2, _sent.Count);
             Assert.All(_sent, x => Assert.Equal((byte)0x52, x.FuncCode));

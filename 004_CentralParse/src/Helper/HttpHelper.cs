@@ -20,9 +20,10 @@ namespace CentralParse.Helper
                     Directory.CreateDirectory(dirPath);
                 }
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
-                Stream responseStream = (request.GetResponse() as HttpWebResponse).GetResponseStream();
+                using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                using Stream responseStream = response.GetResponseStream();
                 // FileMode.Create overwrites any existing file at the path.
-                Stream stream = new FileStream(fullPath, FileMode.Create);
+                using Stream stream = new FileStream(fullPath, FileMode.Create);
                 byte[] bArr = new byte[1024];
                 // The body is copied in 1 KB chunks until Read returns 0.
                 int size = responseStream.Read(bArr, 0, (int)bArr.Length);
@@ -31,7 +32,8 @@ namespace CentralParse.Helper
                     stream.Write(bArr, 0, size);
                     size = responseStream.Read(bArr, 0, (int)bArr.Length);
                 }
-                // The streams are closed only on the success path.
+                // The using declarations also close the streams and the response when a read or
+                // write fails.
                 stream.Close();
                 responseStream.Close();
                 return new Tuple<bool, string>(true, "获取成功");

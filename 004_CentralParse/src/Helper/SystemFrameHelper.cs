@@ -18,7 +18,7 @@ namespace CentralParse.Helper
 			var len1 = (byte)frameWithTime.FrameBytes.Skip(16).First();
 			var len2 = (byte)frameWithTime.FrameBytes.Skip(17).First();
 			var len = (len1 << 8) + len2;
-			// This adds 2 header bytes, 7 source address bytes, 7 target address bytes, 2 length
+			// This adds 2 header bytes, 7 target address bytes, 7 source address bytes, 2 length
 			// bytes and 1 CRC byte. For example len 5 gives a 24-byte frame.
 			var expectedFrameLen = len + 19; //不同报文长度关系
 			// A length of 0 would mean no function code, so it is rejected. Too short a frame is
@@ -39,8 +39,8 @@ namespace CentralParse.Helper
 				return new SystemFrame(
 					frameWithTime.Time,												//time
 					imei,																//imei
-					frameWithTime.FrameBytes.Skip(2).Take(7).Reverse().ToArray(),	    //source ip
-					frameWithTime.FrameBytes.Skip(9).Take(7).Reverse().ToArray(),		//aim ip
+					frameWithTime.FrameBytes.Skip(2).Take(7).Reverse().ToArray(),	    //aim ip
+					frameWithTime.FrameBytes.Skip(9).Take(7).Reverse().ToArray(),		//source ip
 					frameWithTime.FrameBytes.Skip(18).First(),							//cmd
 					frameWithTime.FrameBytes.Skip(19).Take(len-1).ToArray());			//data
 

@@ -156,7 +156,7 @@ namespace CentralParse.Sys
         {
             try
             {
-                // A null Controls or Codes list throws here, and the catch below swallows it.
+                // A null Controls or Codes list throws here, and the catch below logs it.
                 if (systemControl.Controls.Count <= 0) { return; }
                 if (systemControl.Codes.Count <= 0) { return; }
                 //将每个主机的管控的设备，整理成MaskModel
@@ -367,9 +367,8 @@ namespace CentralParse.Sys
                                         cmdBytes[pos++] = 0x00;
                                         cmdBytes[pos++] = (byte)((ctlNum == 0) ? 0 : 1);
                                         break;
-                                    // An unknown name leaves the previous setting bytes in place,
-                                    // so a frame is still sent carrying the earlier contents.
-                                    default: break;
+                                    // An unknown name produces no frame.
+                                    default: continue;
                                 }
                                 //单大颗粒命令制作完成
                                 var dataFrame = new ScSystemCmd(0x52,
@@ -481,7 +480,7 @@ namespace CentralParse.Sys
                     
                 }
             }
-            catch(Exception ex) { }
+            catch(Exception ex) { LogTxtSaver.GetInstance().Save("[Control Error]" + ex.Message, DateTime.Now); }
             
         }
 
