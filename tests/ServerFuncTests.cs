@@ -107,6 +107,11 @@ namespace Central.Tests
                 TestEnv.Sql("INSERT INTO ScheduleDevices (Id, ScheduleId, DevId) VALUES ({0}, {1}, {2})", MySqlHelper.GetGUID(), id, ids[mac + "-1-1-1"]);
                 gateways.Add((imei, id, Gateway(imei)));
             }
+            string zoneImei = TestEnv.NewImei(), zone = MySqlHelper.GetGUID(), zoneDetail = MySqlHelper.GetGUID();
+            var zoneIds = TestEnv.Gateway(zoneImei, (1, 1, 1));
+            TestEnv.Sql("INSERT INTO Schedules (Id, Name, Status, Creator) VALUES ({0}, 'z', 'valid', '')", zone);
+            TestEnv.Sql("INSERT INTO ScheduleDetails (Id, ScheduleId, `Key`, Value, Status, Time, Days, TotalSeconds, Utcdays, Duration, Type, ValueEnd) VALUES ({0}, {1}, 'temp', '26', 'valid', '', '', 0, 0, 1, '0', '20')", zoneDetail, zone);
+            TestEnv.Sql("INSERT INTO ScheduleDevices (Id, ScheduleId, DevId) VALUES ({0}, {1}, {2})", MySqlHelper.GetGUID(), zone, zoneIds.Values.Single());
             System.Threading.Thread.Sleep(15000);
             TestEnv.Sql("UPDATE Schedules SET Status = 'deleted' WHERE Id = {0}", gateways[1].schedule);
 
@@ -114,6 +119,14 @@ namespace Central.Tests
             Assert.Equal(new byte[] { 0x00, 0x00, 0x01 }, Controls(gateways[0].client, gateways[0].imei)[0].Skip(13));
             Assert.Empty(Controls(gateways[1].client, gateways[1].imei));
             gateways.ForEach(g => g.client.Dispose());
+
+            using (var zoneGateway = Gateway(zoneImei))
+            {
+                Func.ScheduleFunc.GetInstance().ScheduleTimesUp(Tuple.Create("Cron_Schedule_" + zone + "_" + zoneDetail, "ZoneEnd"));
+                Assert.True(TestEnv.WaitFor(() => Controls(zoneGateway, zoneImei).Any()));
+                Assert.Equal(new byte[] { 0x09, 0x00, 0xC8 }, Controls(zoneGateway, zoneImei)[0].Skip(13));
+            }
+            Assert.Equal(new[] { true, false, true, false, false, false, false }, new Func.CronLine(0x42, 86400 + 60, "ZoneEnd").cl_Dow);
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace Func
         }
         /// <summary>
         /// Expects "ID;Type;Time" split on ';'. Fewer than three parts are ignored, and any parse
-        /// or send failure is swallowed, so nothing is published.
+        /// or send failure is logged, and nothing is published.
         /// </summary>
         public void NewCentralizedActive(string e)
         {
@@ -56,7 +56,7 @@ namespace Func
             }
             catch (Exception exp)
             {
-
+                LogTxtSaver.GetInstance().Save("Centralized Active Failed: " + exp.Message, DateTime.Now);
             }
         }
         public void Active(Model.CentralModel.ActiveModel am)

@@ -255,8 +255,7 @@ namespace Func
         }
         /// <summary>
         /// The type argument t selects extra lines. "0" adds a "ZoneEnd" line d minutes after the
-        /// start. "2" adds one "Normal" line per minute for d minutes, and k = 0 repeats the start
-        /// line.
+        /// start. "2" adds one "Normal" line per minute after the start, d lines with it.
         /// </summary>
         public CronTask(string i, int w, int s, int d, string t)
         {
@@ -271,7 +270,7 @@ namespace Func
             }
             else if (t.Equals("2"))
             {
-                for (int k = 0; k < d; k++)
+                for (int k = 1; k < d; k++)
                 {
                     cronLines.Add(new CronLine(w, s + k * 60, "Normal"));
                 }
@@ -382,19 +381,19 @@ namespace Func
                     }
                 }
             }
-            // A time at or past one day moves to the next weekday by rotating the bit mask right
-            // once. Example: 0x01 (bit 0) becomes 0x40, so bit 0 wraps to bit 6, and 0x06 becomes
-            // 0x03. Only one day is subtracted, so 172800 or more still overflows below.
+            // A time at or past one day moves to the next weekday by rotating the bit mask left
+            // once. Example: 0x40 (bit 6) becomes 0x01, so Saturday wraps to Sunday, and 0x06
+            // becomes 0x0C. Only one day is subtracted, so 172800 or more still overflows below.
             if (seconds >= 86400 * 1)
             {
                 seconds = seconds - 86400 * 1;
-                if ((weeks & 0x01) > 0)
+                if ((weeks & 0x40) > 0)
                 {
-                    weeks = (weeks >> 1) & 0x3f | 0x40;
+                    weeks = (weeks << 1) & 0x7e | 0x01;
                 }
                 else
                 {
-                    weeks = (weeks >> 1) & 0x7f;
+                    weeks = (weeks << 1) & 0x7f;
                 }
             }
             // TimeSpan.Hours is the hour within the day, so leftover whole days are dropped rather
@@ -601,11 +600,12 @@ namespace Func
                                             };
                                             sdcs["Normal"].Add(sc);
                                         }
-                                        // Zone details also send ValueEnd when the zone ends.
-                                        // ValueEnd is not scaled for temperature.
+                                        // Zone details also send ValueEnd when the zone ends,
+                                        // scaled for temperature like Value.
                                         if (sd.Type.Equals("0"))
                                         {
                                             string ValueEnd = sd.ValueEnd.ToString();
+                                            if (Key.Equals("SetTem")) ValueEnd = ValueEnd + "0";
                                             string FormulaEnd = Key + ":" + ValueEnd;
                                             if (!sdcs.ContainsKey("ZoneEnd"))
                                             {
