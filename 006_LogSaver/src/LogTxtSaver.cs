@@ -63,15 +63,16 @@ namespace LogSaver
         {
             // Only one caller drains the queue at a time; a caller that finds the flag already set
             // returns at once and leaves its line queued for the active drain. A line enqueued
-            // after the drain loop ends but before the flag resets waits until the next Save call.
+            // after the drain loop ends but before the flag resets is drained by the check below.
             if (Interlocked.Exchange(ref _isCalling, 1) == 0)
             {
-                // Any IO failure drops the lines dequeued so far; lines not yet dequeued stay
-                // queued for the next call.
+                bool written = false;
+                // Any IO failure drops the lines dequeued so far and closes the file; lines not
+                // yet dequeued stay queued for the next call.
                 try
                 {
-                    var fStream = _createNewFileStream(FileName);
-                    var sw = new StreamWriter(fStream);
+                    using var fStream = _createNewFileStream(FileName);
+                    using var sw = new StreamWriter(fStream);
 
                     while (_txtLineQueue.TryDequeue(out var line))
                     {
@@ -80,6 +81,7 @@ namespace LogSaver
 
                     sw.Close();
                     fStream.Close();
+                    written = true;
                 }
                 catch (Exception)
                 {
@@ -89,6 +91,10 @@ namespace LogSaver
                 // Reset outside the try so a failed write never leaves the flag stuck at 1, which
                 // would block every later drain.
                 Interlocked.Exchange(ref _isCalling, 0);
+                if (written && !_txtLineQueue.IsEmpty)
+                {
+                    _write();
+                }
             }
         }
 
