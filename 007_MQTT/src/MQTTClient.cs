@@ -143,6 +143,7 @@ namespace MQTT
             }
             catch (Exception e)
             {
+                LogTxtSaver.GetInstance().Save("MQTT Unsubscribe Failed: " + e.Message, DateTime.Now);
             }
         }
 

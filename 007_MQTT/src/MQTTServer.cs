@@ -5,6 +5,7 @@ using MQTTnet.Server;
 
 using System.Net;
 using MySql;
+using LogSaver;
 using System.Net.Sockets;
 using MQTTnet.Protocol;
 using System.Text;
@@ -25,8 +26,7 @@ namespace MQTT
 
         /// <summary>
         /// Handlers are invoked directly from the broker's message handler, so they run on its
-        /// thread and must be attached before any matching message arrives, or the Invoke call
-        /// throws on a null event.
+        /// thread; a matching message that arrives before a handler is attached is dropped.
         /// </summary>
         public event EventHandler<MQTTMessageModel> NewMQTTMessage;
         public event EventHandler<MQTTApiModel> NewMQTTApi;
@@ -52,8 +52,8 @@ namespace MQTT
         }
 
         /// <summary>
-        /// InitMqttServerAsync is async void, so start-up errors are caught inside it and never
-        /// reach this catch; the return value is always true.
+        /// InitMqttServerAsync is async void, so start-up errors are caught and logged inside it
+        /// and never reach this catch; the return value is always true.
         /// </summary>
         private bool initConnect()
         {
@@ -104,7 +104,7 @@ namespace MQTT
                         // Drops the prefix and removes all remaining slashes, so
                         // "/d2s/01_0012_01/123/45" gives Imei "12345".
                         var imei = e.ApplicationMessage.Topic.Replace("/d2s/01_0012_01/", "").Replace("/", "");
-                        NewMQTTMessage.Invoke(this, new MQTTMessageModel
+                        NewMQTTMessage?.Invoke(this, new MQTTMessageModel
                         {
                             Imei = imei,
                             Topic = e.ApplicationMessage.Topic,
@@ -119,7 +119,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Subscribe/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Subscribe",
                             Topic = e.ApplicationMessage.Topic,
@@ -128,7 +128,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Schedule/Control/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Schedule",
                             Topic = e.ApplicationMessage.Topic,
@@ -137,7 +137,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Centralized/Control/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Centralized",
                             Topic = e.ApplicationMessage.Topic,
@@ -148,11 +148,11 @@ namespace MQTT
                     {
                         // Raises NewCentralizedActive with only the decoded payload; the topic is
                         // not passed on.
-                        NewCentralizedActive(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
+                        NewCentralizedActive?.Invoke(this, Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Control/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Control",
                             Topic = e.ApplicationMessage.Topic,
@@ -165,7 +165,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Charge/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Charge",
                             Topic = e.ApplicationMessage.Topic,
@@ -174,7 +174,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Unallocated/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Unallocated",
                             Topic = e.ApplicationMessage.Topic,
@@ -183,7 +183,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/DevStatus/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "DevStatus",
                             Topic = e.ApplicationMessage.Topic,
@@ -192,7 +192,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/ConnType/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "ConnType",
                             Topic = e.ApplicationMessage.Topic,
@@ -201,7 +201,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/PowerConfig/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "PowerConfig",
                             Topic = e.ApplicationMessage.Topic,
@@ -210,7 +210,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/Meter/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "Meter",
                             Topic = e.ApplicationMessage.Topic,
@@ -219,7 +219,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/DevData/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "DevData",
                             Topic = e.ApplicationMessage.Topic,
@@ -228,7 +228,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/RefreshDB/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "RefreshDB",
                             Topic = e.ApplicationMessage.Topic,
@@ -237,7 +237,7 @@ namespace MQTT
                     }
                     else if (IsMatch(e.ApplicationMessage.Topic, "/Client/RemoveGPRS/#"))
                     {
-                        NewMQTTApi.Invoke(this, new MQTTApiModel
+                        NewMQTTApi?.Invoke(this, new MQTTApiModel
                         {
                             Type = "RemoveGPRS",
                             Topic = e.ApplicationMessage.Topic,
@@ -258,7 +258,7 @@ namespace MQTT
             }
             catch (Exception r)
             {
-
+                LogTxtSaver.GetInstance().Save("MQTT Server Start Failed: " + r.Message, DateTime.Now);
             }
         }
 
