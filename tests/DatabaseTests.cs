@@ -32,6 +32,11 @@ namespace Central.Tests
             {
                 Assert.Equal(1, db.Gprs.Count(x => x.Imei == imei));
                 Assert.False(db.Devices.Any(x => x.Code == "nogateway-1-1-1"));
+                string other = TestEnv.NewImei();
+                MySqlHelper.SaveGPRS(other, "OLD", "Lobby");
+                MySqlHelper.SaveGPRS(other, "NEW", "Lobby");
+                var g = db.Gprs.Single(x => x.Imei == other);
+                Assert.Equal(("NEW", "Lobby"), (g.Gprs, g.Name));
             }
             Assert.Equal(devices.Select(x => x.DevId).OrderBy(x => x), MySqlHelper.GetDeviceCodesByImei(imei).Select(x => x.Item1).OrderBy(x => x));
             Assert.Equal(imei, MySqlHelper.GetImeiByMac(mac));

@@ -89,6 +89,7 @@ namespace MySql
                     if (g != null)
                     {
                         g.Name = name;
+                        g.Gprs = gprs;
                     }
                     else
                     {
@@ -96,7 +97,8 @@ namespace MySql
                         {
                             Id = GetGUID(),
                             Gprs = gprs,
-                            Imei = imei
+                            Imei = imei,
+                            Name = name
                         });
                     }
                     db.SaveChanges();
