@@ -31,7 +31,7 @@ namespace Central.Tests
             string d1 = ids[mac + "-1-1-1"], d2 = ids[mac + "-1-1-2"], d3 = ids[mac + "-1-1-3"];
             var (payer, payerCode) = User(3, charging: 1);
             var (otherPayer, _) = User(3, charging: 1);
-            var (viewer, _) = User(3);
+            var (viewer, viewerCode) = User(3);
 
             Assert.True(Ok(_api.Post("/api/Devices/Allocate", new { Type = "add", UserID = payer, DevIDs = new[] { d1, d2 } }, _admin).body));
             var conflict = _api.Post("/api/Devices/Allocate", new { Type = "add", UserID = otherPayer, DevIDs = new[] { d1 } }, _admin).body;
@@ -52,6 +52,10 @@ namespace Central.Tests
             Assert.True(Ok(_api.Post("/api/Devices/Rename", new { ID = d3, Name = "Lobby" }, _admin).body));
             Assert.Equal("Lobby", MySqlHelper.GetDevDetail(d3).DevName);
             Assert.False(Ok(_api.Post("/api/Devices/Rename", new { ID = "missing", Name = "x" }, _admin).body));
+            string viewerToken = _api.Token(viewerCode);
+            Assert.False(Ok(_api.Post("/api/Devices/Rename", new { ID = d2, Name = "Taken" }, viewerToken).body));
+            Assert.False(Ok(_api.Post("/api/Devices/Allocate", new { Type = "add", UserID = otherPayer, DevIDs = new[] { d2 } }, viewerToken).body));
+            Assert.Empty(_api.Get("/api/Devices/AllocatedDevs?uID=" + payer, viewerToken).body);
 
             var t = new DateTime(2024, 4, 2, 10, 0, 0);
             TestEnv.WriteRecords(imei, t, new (int, int, int, int, DateTime, int, int, int, int)[0], new[]
@@ -77,6 +81,7 @@ namespace Central.Tests
             TestEnv.Sql("INSERT INTO Electrovalences (Id, Name) VALUES ({0}, 'Day'), ({1}, 'Night')", a, b);
             Assert.True(Ok(_api.Post("/api/Electrovalence/Save", new { Details = new[] { new { StHour = 0, EtHour = 8, ElectValue = 0.5 }, new { StHour = 8, EtHour = 24, ElectValue = 1.0 } } }, _admin).body));
             Assert.True(Ok(_api.Post("/api/Electrovalence/Save", new { Details = new[] { new { StHour = 0, EtHour = 12, ElectValue = 0.6 }, new { StHour = 12, EtHour = 24, ElectValue = 1.2 } } }, _admin).body));
+            Assert.False(Ok(_api.Post("/api/Electrovalence/Save", new { }, _admin).body));
             var details = _api.Get("/api/Electrovalence/detail", _admin).body.OrderBy(x => (int)Field(x, "stHour")).ToList();
             Assert.Equal(new[] { (0, 12, 0.6), (12, 24, 1.2) }, details.Select(x => ((int)Field(x, "stHour"), (int)Field(x, "etHour"), (double)Field(x, "electValue"))));
             Assert.Equal(new[] { 0.6, 1.2 }, MySqlHelper.GetElectrovalences().Select(x => x.ElectValue));
@@ -143,6 +148,8 @@ namespace Central.Tests
             var (tenant, code) = User(3);
             TestEnv.Sql("INSERT INTO UserDevices (Id, UserId, DevId) VALUES ({0}, {1}, {2})", MySqlHelper.GetGUID(), tenant, d2);
             Assert.Equal(new[] { d2 }, Values(_api.Get("/api/Public/List", _api.Token(code)).body, "id"));
+            _api.Post("/api/Public/Edit", new[] { new { SysCode = mac + "-1-1", Type = "normal", IDs = new[] { d1 } } }, _api.Token(code));
+            Assert.Equal(new[] { 1 }, MySqlHelper.GetPublicDevIDs(mac + "-1-1"));
         }
 
         [Fact]

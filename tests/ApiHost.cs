@@ -23,7 +23,7 @@ namespace Central.Tests
 
         public ApiHost() : this(5123) { }
 
-        internal ApiHost(int port)
+        internal ApiHost(int port, string timeZone = null)
         {
             Url = "http://127.0.0.1:" + port;
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "CentralControlApi.dll") + " --urls " + Url)
@@ -32,6 +32,7 @@ namespace Central.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            if (timeZone != null) start.Environment["TZ"] = timeZone;
             Process = Process.Start(start);
             Process.OutputDataReceived += (s, e) => { };
             Process.BeginOutputReadLine();
@@ -104,5 +105,13 @@ namespace Central.Tests
         /// One field of every item of a list result.
         /// </summary>
         public static string[] Values(JToken list, string name) => list.Select(x => (string)Field(x, name)).ToArray();
+    }
+
+    /// <summary>
+    /// The API on a server west of UTC, where a token's time stamp must still count from UTC.
+    /// </summary>
+    public class WestApiHost : ApiHost
+    {
+        public WestApiHost() : base(5123, "America/Los_Angeles") { }
     }
 }

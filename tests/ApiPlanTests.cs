@@ -105,6 +105,13 @@ namespace Central.Tests
             Assert.Equal("Office hours", (string)Field(view, "name"));
             var detailIds = Values(Field(view, "details"), "id");
             Assert.Equal(3, detailIds.Length);
+            string stranger = _api.Token(User(2).code);
+            Assert.False(Ok(_api.Post("/api/Schedule/Save", new { Id = id, Name = "Taken" }, stranger).body));
+            Assert.Equal("", (string)_api.Get("/api/Schedule/Get?id=" + id, stranger).body);
+            Assert.False(Ok(_api.Post("/api/Schedule/SaveDetails", new[] { new { Id = detailIds[0], ScheduleId = id, Key = "switch", Value = "0", Status = "valid", Time = "08:30", Days = "MON", Type = "1" } }, stranger).body));
+            Assert.False(Ok(_api.Post("/api/Schedule/DeleteDetail", new { Type = "delete", DetailIds = new[] { detailIds[0] } }, stranger).body));
+            Assert.False(Ok(_api.Post("/api/Schedule/Binding", new { ScheduleID = id, Type = "bind", DevIDs = new[] { dev } }, stranger).body));
+            Assert.False(Ok(_api.Post("/api/Schedule/Delete", new { Type = "delete", ScheduleIds = new[] { id } }, stranger).body));
 
             Assert.True(Ok(_api.Post("/api/Schedule/Binding", new { ScheduleID = id, Type = "bind", DevIDs = new[] { dev } }, owner).body));
             Assert.False(Ok(_api.Post("/api/Schedule/Binding", new { ScheduleID = id, Type = "bind", DevIDs = new[] { "missing" } }, owner).body));
@@ -138,6 +145,10 @@ namespace Central.Tests
             }, owner).body));
             var details = Field(_api.Get("/api/Centralized/Get?id=" + id, owner).body, "details");
             string modeId = (string)Field(details.Single(x => (string)Field(x, "key") == "mode"), "id");
+            string stranger = _api.Token(User(2).code);
+            Assert.False(Ok(_api.Post("/api/Centralized/Save", new { Id = id, Name = "Taken" }, stranger).body));
+            Assert.Equal("", (string)_api.Get("/api/Centralized/Get?id=" + id, stranger).body);
+            Assert.False(Ok(_api.Post("/api/Centralized/Delete", new { Type = "delete", CentralizedIds = new[] { id } }, stranger).body));
             Assert.True(Ok(_api.Post("/api/Centralized/SaveDetails", new[] { new { Id = modeId, CentralizedId = id, Key = "mode", Value = "2", Status = "invalid" } }, owner).body));
             Assert.Equal(("2", "invalid"), MySqlHelper.GetCentralized(id).CentralizedDetails.Where(x => x.Id == modeId).Select(x => (x.Value, x.Status)).Single());
 
@@ -181,6 +192,11 @@ namespace Central.Tests
             using (var host = new ApiHost(5124))
             {
                 Assert.False(host.Process.HasExited);
+                Func<bool> connected = () => MQTT.MQTTServer.mqttServer.GetClientsAsync().Result.Any(c => c.Id.StartsWith("MilerelDataTest"));
+                foreach (var client in MQTT.MQTTServer.mqttServer.GetClientsAsync().Result.Where(c => c.Id.StartsWith("MilerelDataTest"))) client.DisconnectAsync(new MQTTnet.Server.MqttServerClientDisconnectOptions()).Wait();
+                TestEnv.WaitFor(() => !connected(), 3000);
+                Assert.True(TestEnv.WaitFor(connected, 15000));
+                TestEnv.WaitFor(() => false, 1000);
                 MQTT.MQTTClient.GetInstance("").Publish("/SystemCommand/Stop", "stop");
                 Assert.True(host.Process.WaitForExit(20000));
             }

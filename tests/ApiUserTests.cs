@@ -11,11 +11,11 @@ using static Central.Tests.ApiHost;
 namespace Central.Tests
 {
     [Collection("Central")]
-    public class ApiUserTests : IClassFixture<ApiHost>
+    public class ApiUserTests : IClassFixture<WestApiHost>
     {
         private readonly ApiHost _api;
 
-        public ApiUserTests(ApiHost api)
+        public ApiUserTests(WestApiHost api)
         {
             _api = api;
         }
@@ -34,7 +34,7 @@ namespace Central.Tests
 
             Assert.Equal(HttpStatusCode.Unauthorized, _api.Get("/api/User/List", null).status);
             Assert.Equal(HttpStatusCode.Unauthorized, _api.Get("/api/User/List", "bm90IGEgdG9rZW4=").status);
-            int now = (int)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds;
+            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             Assert.Equal(HttpStatusCode.Unauthorized, _api.Get("/api/User/List", AesLib.AESEncrypt(id + ";pw;10.1.2.3;" + now + ";disable")).status);
 
             string expiredKeep = AesLib.AESEncrypt(id + ";pw;127.0.0.1;" + (now - 3 * 3600) + ";enable");
@@ -68,6 +68,10 @@ namespace Central.Tests
             var child = _api.Get("/api/User/List", parentToken).body.Single();
             Assert.Equal(("Renamed", 99, "all"), ((string)Field(child, "name"), (int)Field(child, "role"), (string)Field(child, "allocation")));
             Assert.False(Ok(_api.Post("/api/User/Save", new { ID = "missing", Name = "x" }, parentToken).body));
+            Assert.False(Ok(_api.Post("/api/User/Save", new { ID = otherId, Name = "Taken" }, parentToken).body));
+            Assert.False(Ok(_api.Post("/api/User/MStrEdit", new { Type = "update", UID = otherId, MStr = "x" }, parentToken).body));
+            Assert.False(Ok(_api.Post("/api/User/Delete", new { ID = otherId }, parentToken).body));
+            Assert.True(Ok(_api.Post("/api/User/MStrEdit", new { Type = "update", UID = parentId, MStr = "pw" }, parentToken).body));
 
             Assert.True(Ok(_api.Post("/api/User/MStrEdit", new { Type = "reset", UID = childId }, parentToken).body));
             Assert.True(MySqlHelper.LoginCheck("c" + adminId, CentralControlApi.Helper.CommonHelper.MD5("c" + adminId)));

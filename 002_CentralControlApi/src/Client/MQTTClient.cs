@@ -7,6 +7,7 @@ using CentralControlApi.Helper;
 using Microsoft.EntityFrameworkCore;
 using MySql;
 using MySql.Models;
+using LogSaver;
 
 namespace CentralControlApi.Client
 {
@@ -75,7 +76,10 @@ namespace CentralControlApi.Client
                     try
                     {
                         if(mqttClient != null)
+                        {
                             await mqttClient.ConnectAsync(options);
+                            Subscribe("/SystemCommand/Stop");//重连后重新订阅
+                        }
                     }
                     catch
                     {
@@ -92,7 +96,7 @@ namespace CentralControlApi.Client
             }
             catch (System.Exception ex)
             {
-
+                LogTxtSaver.GetInstance().Save("MQTT Connect Failed: " + ex.Message, DateTime.Now);
             }
         }
 
@@ -102,15 +106,22 @@ namespace CentralControlApi.Client
         /// <param name="topicName"></param>
         public async void Subscribe(string topicName)
         {
-            var topic = topicName.Trim();
-            if (string.IsNullOrEmpty(topic))
+            try
             {
-                return;
+                var topic = topicName.Trim();
+                if (string.IsNullOrEmpty(topic))
+                {
+                    return;
+                }
+
+                if (!mqttClient.IsConnected) return;
+
+                await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
             }
-
-            if (!mqttClient.IsConnected) return;
-
-            await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
+            catch (Exception ex)
+            {
+                LogTxtSaver.GetInstance().Save("MQTT Subscribe Failed: " + ex.Message, DateTime.Now);
+            }
         }
 
         /// <summary>
@@ -120,15 +131,22 @@ namespace CentralControlApi.Client
         /// <returns></returns>
         public async void Unsubscribe(string topicName)
         {
-            var topic = topicName.Trim();
-            if (string.IsNullOrEmpty(topic))
+            try
             {
-                return;
+                var topic = topicName.Trim();
+                if (string.IsNullOrEmpty(topic))
+                {
+                    return;
+                }
+
+                if (!mqttClient.IsConnected) return;
+
+                await mqttClient.UnsubscribeAsync(topic);
             }
-
-            if (!mqttClient.IsConnected) return;
-
-            await mqttClient.UnsubscribeAsync(topic);
+            catch (Exception ex)
+            {
+                LogTxtSaver.GetInstance().Save("MQTT Unsubscribe Failed: " + ex.Message, DateTime.Now);
+            }
         }
 
         /// <summary>
@@ -157,7 +175,7 @@ namespace CentralControlApi.Client
             }
             catch (Exception ex)
             {
-               
+                LogTxtSaver.GetInstance().Save("MQTT Publish Failed: " + ex.Message, DateTime.Now);
             }
         }
 
@@ -187,7 +205,7 @@ namespace CentralControlApi.Client
             }
             catch (Exception ex)
             {
-                
+                LogTxtSaver.GetInstance().Save("MQTT Publish Failed: " + ex.Message, DateTime.Now);
             }
         }
 

@@ -7,6 +7,7 @@ using CentralControlApi.Helper;
 using Microsoft.EntityFrameworkCore;
 using MySql;
 using MySql.Models;
+using LogSaver;
 
 namespace CentralControlApi.Client
 {
@@ -89,7 +90,7 @@ namespace CentralControlApi.Client
             }
             catch (System.Exception ex)
             {
-
+                LogTxtSaver.GetInstance().Save("MQTT Connect Failed: " + ex.Message, DateTime.Now);
             }
         }
 
@@ -99,15 +100,22 @@ namespace CentralControlApi.Client
         /// <param name="topicName"></param>
         public async void Subscribe(string topicName)
         {
-            var topic = topicName.Trim();
-            if (string.IsNullOrEmpty(topic))
+            try
             {
-                return;
+                var topic = topicName.Trim();
+                if (string.IsNullOrEmpty(topic))
+                {
+                    return;
+                }
+
+                if (!mqttClient.IsConnected) return;
+
+                await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
             }
-
-            if (!mqttClient.IsConnected) return;
-
-            await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
+            catch (Exception ex)
+            {
+                LogTxtSaver.GetInstance().Save("MQTT Subscribe Failed: " + ex.Message, DateTime.Now);
+            }
         }
 
         /// <summary>
@@ -117,15 +125,22 @@ namespace CentralControlApi.Client
         /// <returns></returns>
         public async void Unsubscribe(string topicName)
         {
-            var topic = topicName.Trim();
-            if (string.IsNullOrEmpty(topic))
+            try
             {
-                return;
+                var topic = topicName.Trim();
+                if (string.IsNullOrEmpty(topic))
+                {
+                    return;
+                }
+
+                if (!mqttClient.IsConnected) return;
+
+                await mqttClient.UnsubscribeAsync(topic);
             }
-
-            if (!mqttClient.IsConnected) return;
-
-            await mqttClient.UnsubscribeAsync(topic);
+            catch (Exception ex)
+            {
+                LogTxtSaver.GetInstance().Save("MQTT Unsubscribe Failed: " + ex.Message, DateTime.Now);
+            }
         }
 
         /// <summary>
@@ -154,7 +169,7 @@ namespace CentralControlApi.Client
             }
             catch (Exception ex)
             {
-               
+                LogTxtSaver.GetInstance().Save("MQTT Publish Failed: " + ex.Message, DateTime.Now);
             }
         }
 
@@ -184,7 +199,7 @@ namespace CentralControlApi.Client
             }
             catch (Exception ex)
             {
-                
+                LogTxtSaver.GetInstance().Save("MQTT Publish Failed: " + ex.Message, DateTime.Now);
             }
         }
 

@@ -62,6 +62,10 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public List<string> CurrentDevices(string centralizedID)
         {
+            if (!_isOwner(_dbContext.Centralizeds.Where(x => x.Id == centralizedID).FirstOrDefault()))
+            {
+                return new List<string>();
+            }
             return _dbContext.CentralizedDevices.Where(cds => cds.CentralizedId == centralizedID)
                 .Select(cds => cds.DevId)
                 .ToList();
@@ -79,9 +83,9 @@ namespace CentralControlApi.Controllers
         public CentralizedViewModel Get(string id)
         {
             var c = _dbContext.Centralizeds
-                .Where(x => x.Id.Equals(id))
+                .Where(x => x.Id.Equals(id) && x.Status != "deleted")
                 .FirstOrDefault();
-            if(c != null)
+            if(c != null && _isOwner(c))
             {
                 var cvm = new CentralizedViewModel();
                 cvm.Id = c.Id;
@@ -111,6 +115,11 @@ namespace CentralControlApi.Controllers
             var centralized = _dbContext.Centralizeds
                 .Where(x => x.Id.Equals(csm.Id))
                 .FirstOrDefault();
+            if (centralized != null && !_isOwner(centralized))
+            {
+                hrm.Message = "无权修改该集控！";
+                return hrm;
+            }
             if (centralized != null)
             {
                 centralized.Name = csm.Name;
@@ -160,6 +169,11 @@ namespace CentralControlApi.Controllers
                     var detail = _dbContext.CentralizedDetails
                         .Where(x => x.Id.Equals(item.Id))
                         .FirstOrDefault();
+                    if (!_isOwner(_dbContext.Centralizeds.Where(x => x.Id == (detail ?? item).CentralizedId).FirstOrDefault()))
+                    {
+                        hrm.Message = "无权修改该集控！";
+                        return hrm;
+                    }
                     if (detail == null)
                     {
                         item.Id = CommonHelper.GetGUID();
@@ -210,7 +224,7 @@ namespace CentralControlApi.Controllers
                         var c = _dbContext.Centralizeds
                             .Where(x => x.Id == cid)
                             .FirstOrDefault();
-                        if (c != null)
+                        if (c != null && _isOwner(c))
                         {
                             c.Status = "deleted";
                             _dbContext.SaveChanges();
@@ -266,7 +280,7 @@ namespace CentralControlApi.Controllers
                         var cd = _dbContext.CentralizedDetails
                             .Where(x => x.Id == did)
                             .FirstOrDefault();
-                        if (cd != null)
+                        if (cd != null && _isOwner(_dbContext.Centralizeds.Where(x => x.Id == cd.CentralizedId).FirstOrDefault()))
                         {
                             _dbContext.CentralizedDetails.Remove(cd);
                         }
@@ -320,7 +334,7 @@ namespace CentralControlApi.Controllers
             var c = _dbContext.Centralizeds
                 .Where(x => x.Id == centralizedID)
                 .FirstOrDefault();
-            if (c == null)
+            if (c == null || !_isOwner(c))
             {
                 hrm.Message = "集控选择有误！";
                 return hrm;
@@ -433,10 +447,10 @@ namespace CentralControlApi.Controllers
                     foreach (var sid in cam.CentralizedIds)
                     {
                         var c = _dbContext.Centralizeds
-                            .Where(x => x.Id == sid)
+                            .Where(x => x.Id == sid && x.Status != "deleted")
                             .FirstOrDefault();
 
-                        if (c != null)
+                        if (c != null && _isOwner(c))
                         {
                             _dbContext.ControlLogs.Add(new ControlLog
                             {
@@ -473,6 +487,16 @@ namespace CentralControlApi.Controllers
                     break;
             }
             return hrm;
+        }
+
+        /// <summary>
+        /// 当前账号可否操作该集控：与List一致，Role不大于1的账号可操作全部，其他账号只可操作自己创建的集控
+        /// </summary>
+        private bool _isOwner(Centralized c)
+        {
+            string userID = CommonHelper.GetUserIDFromHttpRequest(Request);
+            var user = _dbContext.Users.Where(x => x.Id.Equals(userID)).FirstOrDefault();
+            return c != null && user != null && (user.Role <= 1 || c.Creator == userID);
         }
     }
 }

@@ -79,6 +79,10 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public List<string> AllocatedDevs(string uID)
         {
+            if (uID != CommonHelper.GetUserIDFromHttpRequest(Request) && !_manages(uID))
+            {
+                return new List<string>();
+            }
             var user = _dbContext.Users.Where(x => x.Id.Equals(uID)).FirstOrDefault();
             if (user != null && user.Allocation== "all")
             {
@@ -98,6 +102,10 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public int DevsCnt(string uID)
         {
+            if (uID != CommonHelper.GetUserIDFromHttpRequest(Request) && !_manages(uID))
+            {
+                return 0;
+            }
             var user = _dbContext.Users.Where(x => x.Id.Equals(uID)).FirstOrDefault();
             if(user!=null)
             {
@@ -171,7 +179,7 @@ namespace CentralControlApi.Controllers
         {
             var result = new HttpResultModel();
 
-            var user = _dbContext.Users.Where(x => x.Id.Equals(am.UserID)).FirstOrDefault();
+            var user = _manages(am.UserID) ? _dbContext.Users.Where(x => x.Id.Equals(am.UserID)).FirstOrDefault() : null;
             if (user != null)
             {
                 var uds = _dbContext.UserDevices.Where(x => x.UserId.Equals(am.UserID)).ToList();
@@ -198,7 +206,7 @@ namespace CentralControlApi.Controllers
                                 var uc = _dbContext.UserDevices.Include(x => x.User).Where(x => x.DevId.Equals(devID)).ToList();
                                 foreach (var ud in uc)
                                 {
-                                    if (ud.User.Charging == 1 && ud.User.Status>0)
+                                    if (ud.User.Charging == 1 && ud.User.Status>0 && ud.UserId != am.UserID)
                                     {
                                         result.Success = false;
                                         result.Result = new { code = "500.1", msg = devID };
@@ -248,7 +256,7 @@ namespace CentralControlApi.Controllers
         {
             var result = new HttpResultModel();
 
-            var dev = _dbContext.Devices.Where(x => x.Id.Equals(rm.ID)).FirstOrDefault();
+            var dev = _hasDevice(rm.ID) ? _dbContext.Devices.Where(x => x.Id.Equals(rm.ID)).FirstOrDefault() : null;
             if (dev != null)
             {
                 dev.Name = rm.Name;
@@ -324,11 +332,27 @@ namespace CentralControlApi.Controllers
         private List<Sqlite.Models.IduRunning> _runnings(string id, DateTime st, DateTime et)
         {
             var dev = _dbContext.Alldeviceviews.Where(x => x.DevId == id).FirstOrDefault();
-            if (dev == null || dev.PortNum == null || dev.SysNum == null)
+            if (dev == null || dev.PortNum == null || dev.SysNum == null || !_hasDevice(id))
             {
                 return new List<Sqlite.Models.IduRunning>();
             }
             return Sqlite.SqliteHelper.GetIduRunningList(st, et, dev.Imei, dev.PortNum.Value, dev.SysNum.Value, dev.DevNum - 1);
+        }
+
+        /// <summary>
+        /// 该设备是否在当前账号的设备列表(Get)中
+        /// </summary>
+        private bool _hasDevice(string devID)
+        {
+            return Get().Any(x => x.DevId == devID);
+        }
+
+        /// <summary>
+        /// 该账号是否在当前账号可管理的账号列表(User/List)中
+        /// </summary>
+        private bool _manages(string uID)
+        {
+            return new UserController(_dbContext) { ControllerContext = ControllerContext }.List().Any(x => x.Id == uID);
         }
         #endregion
     }

@@ -102,6 +102,8 @@ namespace CentralControlApi.Controllers
             var result = new HttpResultModel();
             try
             {
+                // 删除与新增在同一事务中，新增失败时旧的详情不丢失
+                using var transaction = _dbContext.Database.BeginTransaction();
                 var eds = _dbContext.ElectrovalenceDetails.ToList();
                 _dbContext.ElectrovalenceDetails.RemoveRange(eds);
                 _dbContext.SaveChanges();
@@ -118,6 +120,7 @@ namespace CentralControlApi.Controllers
                     });
                 }
                 _dbContext.SaveChanges();
+                transaction.Commit();
 
                 result.Success = true;
                 result.Message = "更新策略详情成功！";

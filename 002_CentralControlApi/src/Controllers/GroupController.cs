@@ -434,6 +434,8 @@ namespace CentralControlApi.Controllers
                 }
 
 
+                byte[] bytes = Convert.FromBase64String(imgData);
+
                 // One image row per group is kept. A replacement deletes the old file and reuses
                 // the row, and the full data URI is also stored in Base64, which Imgs returns
                 // directly.
@@ -462,15 +464,14 @@ namespace CentralControlApi.Controllers
                         Url = UrlName
                     });
                 }
-                // The row is saved before the bytes are decoded and written. If decoding or
-                // writing fails, the database points at a file that was never created, and any old
-                // file has already been deleted.
+                // The bytes are decoded before the old file is deleted, so a bad payload changes
+                // nothing. The row is saved before the bytes are written: if writing fails, the
+                // database points at a file that was never created.
                 _dbContext.SaveChanges();
 
 
 
 
-                byte[] bytes = Convert.FromBase64String(imgData);
                 System.IO.File.WriteAllBytes(FilePath, bytes);//文件写入缓存，用于读取
 
 

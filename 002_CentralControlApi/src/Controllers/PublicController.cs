@@ -28,6 +28,8 @@ namespace CentralControlApi.Controllers
         public HttpResultModel Edit(PublicEditModel[] pems)
         {
             HttpResultModel result = new HttpResultModel();
+            // 只可修改当前账号设备列表中的设备，与List一致
+            var myDevIDs = new DevicesController(_dbContext) { ControllerContext = ControllerContext }.Get().Select(x => x.DevId).ToList();
             foreach (PublicEditModel pem in pems)
             {
                 var sysCode = pem.SysCode;
@@ -36,7 +38,7 @@ namespace CentralControlApi.Controllers
                 foreach (var id in ids)
                 {
                     var device = _dbContext.Devices.Where(x => x.Id.Equals(id)).FirstOrDefault();
-                    if (device != null)
+                    if (device != null && myDevIDs.Contains(device.Id))
                     {
                         var model = _dbContext.PublicDevices.Where(x => x.DevId.Equals(device.Id)).FirstOrDefault();
                         if(model != null)

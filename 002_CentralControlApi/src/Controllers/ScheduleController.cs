@@ -53,6 +53,10 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public List<string> CurrentDevices(string scheduleID)
         {
+            if (!_isOwner(_dbContext.Schedules.Where(x => x.Id == scheduleID).FirstOrDefault()))
+            {
+                return new List<string>();
+            }
             return _dbContext.ScheduleDevices.Where(cds => cds.ScheduleId == scheduleID).Select(cds => cds.DevId).ToList();
         }
 
@@ -63,7 +67,7 @@ namespace CentralControlApi.Controllers
         public ScheduleViewModel Get(string id)
         {
             var record = _dbContext.Schedules.Where(x => x.Id.Equals(id)).FirstOrDefault();
-            if (record != null)
+            if (record != null && _isOwner(record))
             {
                 ScheduleViewModel vm = new ScheduleViewModel();
                 vm.Id = record.Id;
@@ -87,6 +91,11 @@ namespace CentralControlApi.Controllers
             HttpResultModel result = new HttpResultModel();
 
             var existSchedule = _dbContext.Schedules.Where(x => x.Id.Equals(csm.Id)).FirstOrDefault();
+            if (existSchedule != null && !_isOwner(existSchedule))
+            {
+                result.Message = "无权修改该日程！";
+                return result;
+            }
             if (existSchedule != null)
             {
                 existSchedule.Name = csm.Name;
@@ -133,10 +142,20 @@ namespace CentralControlApi.Controllers
                 foreach (var sd in sda)
                 {
                     var timeInfo = _timeTranslate(sd.Time, sd.Days);
+                    if (timeInfo.Item1 == null)
+                    {
+                        result.Message = "时间格式有误！";
+                        return result;
+                    }
                     sd.TotalSeconds = timeInfo.Item1.Value;
                     sd.Utcdays = timeInfo.Item2.Value;
 
                     var exist = _dbContext.ScheduleDetails.Where(x => x.Id.Equals(sd.Id)).FirstOrDefault();
+                    if (!_isOwner(_dbContext.Schedules.Where(x => x.Id == (exist ?? sd).ScheduleId).FirstOrDefault()))
+                    {
+                        result.Message = "无权修改该日程！";
+                        return result;
+                    }
                     if (exist == null)
                     {
                         sd.Id = CommonHelper.GetGUID();
@@ -193,7 +212,7 @@ namespace CentralControlApi.Controllers
                     foreach (var cid in cdm.ScheduleIds)
                     {
                         var schedule = _dbContext.Schedules.Where(x => x.Id == cid).FirstOrDefault();
-                        if (schedule != null)
+                        if (schedule != null && _isOwner(schedule))
                         {
                             schedule.Status = "deleted";
                             _dbContext.SaveChanges();
@@ -255,7 +274,7 @@ namespace CentralControlApi.Controllers
                     foreach (var did in cddm.DetailIds)
                     {
                         var detail = _dbContext.ScheduleDetails.Where(x => x.Id == did).FirstOrDefault();
-                        if (detail != null)
+                        if (detail != null && _isOwner(_dbContext.Schedules.Where(x => x.Id == detail.ScheduleId).FirstOrDefault()))
                         {
                             _dbContext.ScheduleDetails.Remove(detail);
                         }
@@ -310,7 +329,7 @@ namespace CentralControlApi.Controllers
                 string temp = "";
 
                 var schedule = _dbContext.Schedules.Where(x => x.Id == scheduleID).FirstOrDefault();
-                if (schedule == null)
+                if (schedule == null || !_isOwner(schedule))
                 {
                     result.Message = "日程选择有误！";
                     return result;
@@ -394,6 +413,16 @@ namespace CentralControlApi.Controllers
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// 当前账号可否操作该日程：与List一致，Role不大于1的账号可操作全部，其他账号只可操作自己创建的日程
+        /// </summary>
+        private bool _isOwner(Schedule schedule)
+        {
+            var userID = CommonHelper.GetUserIDFromHttpRequest(Request);
+            var loginuser = _dbContext.Users.Where(x => x.Id.Equals(userID)).FirstOrDefault();
+            return schedule != null && loginuser != null && (loginuser.Role <= 1 || schedule.Creator == userID);
         }
 
         private Tuple<int?, int?> _timeTranslate(string TimeString, string days)

@@ -47,7 +47,7 @@ namespace CentralControlApi.Controllers
                 {
                     if (u.WebLogin != null && u.WebLogin.Value == 1)
                     {
-                        int TimeSign = (int)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds;
+                        int TimeSign = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                         Token = AesLib.AESEncrypt(u.Id + ";" + u.Password + ";" + IP + ";" + TimeSign + ";" + LType);
                         HttpContext.Response.Cookies.Append("MilerelToken", Token);
                     }
@@ -194,7 +194,7 @@ namespace CentralControlApi.Controllers
             HttpResultModel hrm = new HttpResultModel();
 
             string UserID = CommonHelper.GetUserIDFromHttpRequest(Request);
-            User u = _dbContext.Users.Where(x => x.Id.Equals(dm.ID)).FirstOrDefault();
+            User u = _manages(dm.ID) ? _dbContext.Users.Where(x => x.Id.Equals(dm.ID)).FirstOrDefault() : null;
             if (u != null)
             {
                 u.Code = "[deleted]" + u.Code + "[operator:" + UserID + "]";
@@ -224,7 +224,7 @@ namespace CentralControlApi.Controllers
         {
             HttpResultModel hrm = new HttpResultModel();
 
-            User u = _dbContext.Users.Where(x => x.Id.Equals(sm.ID)).FirstOrDefault();
+            User u = _manages(sm.ID) ? _dbContext.Users.Where(x => x.Id.Equals(sm.ID)).FirstOrDefault() : null;
             if (u != null)
             {
                 u.Name = sm.Name;
@@ -265,7 +265,8 @@ namespace CentralControlApi.Controllers
         {
             HttpResultModel hrm = new HttpResultModel();
 
-            User u = _dbContext.Users.Where(x => x.Id.Equals(pwm.UID)).FirstOrDefault();
+            bool own = pwm.UID == CommonHelper.GetUserIDFromHttpRequest(Request);
+            User u = own || _manages(pwm.UID) ? _dbContext.Users.Where(x => x.Id.Equals(pwm.UID)).FirstOrDefault() : null;
             if (u != null)
             {
                 if (pwm.Type.Equals("reset"))
@@ -363,6 +364,13 @@ namespace CentralControlApi.Controllers
             hrm.Message = "保存成功！";
             return hrm;
         }
-        
+
+        /// <summary>
+        /// 该账号是否在当前账号可管理的账号列表(List)中
+        /// </summary>
+        private bool _manages(string id)
+        {
+            return List().Any(x => x.Id == id);
+        }
     }
 }

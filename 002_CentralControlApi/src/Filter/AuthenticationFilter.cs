@@ -54,7 +54,7 @@ namespace CentralControlApi.Filter
                                     if (MySqlHelper.UserCheck(_uName, _uPass))
                                     {
                                         //刷新凭证
-                                        int _nowT = (int)(DateTime.Now - new DateTime(1970, 1, 1))
+                                        int _nowT = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1))
                                             .TotalSeconds;
                                         string _unt_new = AesLib.AESEncrypt(_uName + ";" + _uPass + ";" +
                                                                             _uIP + ";" + _nowT.ToString() +
