@@ -24,7 +24,7 @@ namespace MySql
                 }
                 catch (Exception ex)
                 {
-                    return false;
+                    throw ex;
                 }
             }
             return false;
@@ -42,7 +42,7 @@ namespace MySql
                 }
                 catch (Exception ex)
                 {
-                    return false;
+                    throw ex;
                 }
             }
             return false;
