@@ -116,16 +116,21 @@ namespace MQTT
         /// </summary>
         public async void Subscribe(string topicName)
         {
-            // A null topicName throws here; in Subscribe there is no catch, and because the method
-            // is async void the exception escapes to the synchronization context.
-            var s_topic = topicName.Trim();
-            if (string.IsNullOrEmpty(s_topic))
-            { return; }
+            try
+            {
+                var s_topic = topicName.Trim();
+                if (string.IsNullOrEmpty(s_topic))
+                { return; }
 
-            if (mqttClient.IsConnected == false)
-            { return; }
+                if (mqttClient.IsConnected == false)
+                { return; }
 
-            await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(s_topic).Build());
+                await mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(s_topic).Build());
+            }
+            catch (Exception e)
+            {
+                LogTxtSaver.GetInstance().Save("MQTT Subscribe Failed: " + e.Message, DateTime.Now);
+            }
         }
 
         public async void Unsubscribe(string topicName)

@@ -150,7 +150,7 @@ namespace CentralParse.Sys
         #endregion
         /// <summary>
         /// Builds one or more 0x52 command frames for each port/host group and raises SystemSc for
-        /// each. Any exception is swallowed, so bad input produces no frames and no error.
+        /// each. Any exception is logged, and bad input produces no frames.
         /// </summary>
         public void Control(SystemControl systemControl)
         {
