@@ -352,7 +352,7 @@ namespace CentralControlApi.Controllers
         /// </summary>
         private bool _manages(string uID)
         {
-            return new UserController(_dbContext) { ControllerContext = ControllerContext }.List().Any(x => x.Id == uID);
+            return new UserController(_dbContext) { ControllerContext = ControllerContext }._manages(uID);
         }
         #endregion
     }

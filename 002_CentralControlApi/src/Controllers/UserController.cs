@@ -366,9 +366,9 @@ namespace CentralControlApi.Controllers
         }
 
         /// <summary>
-        /// 该账号是否在当前账号可管理的账号列表(List)中
+        /// 该账号是否在当前账号可管理的账号列表(List)中；设备分配也用它
         /// </summary>
-        private bool _manages(string id)
+        internal bool _manages(string id)
         {
             return List().Any(x => x.Id == id);
         }
