@@ -127,11 +127,10 @@ namespace Calculation
         {
             // Each system is summed on its own, then added to building totals. The system matching
             // sysID also keeps its own sums.
-            int earboxCount = systems.Count;
-            int sys = sysID;
+            int systemCount = systems.Count;
             double ODUAllCap = 0, 当前系统ODUAllCap = 0, 系统比重=0, odusAllCap = 0, oduAllRunCap = 0, oduSelfAllCap = 0, oduRunCap = 0, idusAllRunElec = 0, idusRunElec = 0, idusAllAppCap = 0, idusAppCap = 0;
             double 运行电量, 待机电量, 故障电量, 剩余运行电量, 待机比重, 内机电量比重, 内机分摊电费,公共面积分摊费;
-            for (int i = 0; i < earboxCount; i++)
+            for (int i = 0; i < systemCount; i++)
             {
                 SystemModel sm = systems[i];
                 double odusCap = 0, eodusCap = 0, oduCap = 0;
@@ -150,7 +149,7 @@ namespace Calculation
                     // Only units flagged 需要分摊 count toward the common-area capacity pool.
                     idusCap += idu.需要分摊 ? idu.额定容量 : 0;
                 }
-                if (sm.系统号==sys)
+                if (sm.系统号==sysID)
                 {
                     当前系统ODUAllCap = odusCap;
                     oduSelfAllCap = eodusCap;
@@ -205,7 +204,6 @@ namespace Calculation
         public static double 计算内机分摊电量(List<InduModel> idus, int iduNo, string type, double 内机表计电量, double 系统运行电量, double 系统待机电量, double 系统故障电量, double 公共区域电量)
         {
             int iducount = idus.Count;
-            int iduno = iduNo;
             double 总额定容量 = 0, 当前机组额定容量 = 0, 当前机组额定运行能力 = 0, 总运行能力 = 0, 能力分配比例 = 0, idusAllCap = 0, idusAllRunElec=0,内机分摊电费=0;
             double 运行电量 = 0, 待机电量 = 0, 故障电量 = 0, 公共面积分摊费 = 0;
             double 当前机组运行电量 = 0;
@@ -214,7 +212,7 @@ namespace Calculation
             for (int i = 0; i < iducount; i++)
             {
                 InduModel indu = idus[i];
-                if (indu.内机号==iduno)
+                if (indu.内机号==iduNo)
                 {
                     当前机组额定运行能力 = indu.运行能力;
                     当前机组运行电量 = indu.运行电量;
@@ -358,18 +356,18 @@ namespace Calculation
         {
             Dictionary<string, CalculationResult> result = new Dictionary<string, CalculationResult>();
             List<DateTime> times = 按小时分割时间(st, et);
-            string apprationType;
+            string apportionType;
             // Any type other than "all" is treated as "valid".
             switch (type)
             {
                 case "all":
-                    apprationType = "all";
+                    apportionType = "all";
                     break;
                 case "valid":
-                    apprationType = "valid";
+                    apportionType = "valid";
                     break;
                 default:
-                    apprationType = "valid";
+                    apportionType = "valid";
                     break;
             }
             List<ElectrovalenceDetail> details = MySqlHelper.GetElectrovalences();
@@ -399,14 +397,14 @@ namespace Calculation
                 string[] code = i.Split('-');
                 if (code.Length>=4)
                 {
-                    string mac = code[0], imei = code[1], rs = code[2];
+                    string mac = code[0], rs = code[1], sys = code[2];
                     int amInt = 0, rsInt = 0, sysInt = 0;
-                    if (int.TryParse(code[3], out amInt) && int.TryParse(imei, out rsInt) && int.TryParse(rs, out sysInt) && amInt>0)
+                    if (int.TryParse(code[3], out amInt) && int.TryParse(rs, out rsInt) && int.TryParse(sys, out sysInt) && amInt>0)
                     {
                         // One SystemContent is kept per system key, and each listed unit number is
                         // added to its Aims. Lookups are cached so each mac and key is queried
                         // only once.
-                        string key = string.Format("{0}-{1}-{2}", mac, imei, rs);
+                        string key = string.Format("{0}-{1}-{2}", mac, rs, sys);
                         if (!systemContents.ContainsKey(key))
                         {
                             if (!macimeis.ContainsKey(mac))
@@ -424,12 +422,12 @@ namespace Calculation
             {
                 SystemContent content = systemContents[key];
                 List<ImeiLog> timeImeis = MySqlHelper.GetImeiLogs(content.Imei, st, et);
-                List<IduElec> iduApprationList = new List<IduElec>();
+                List<IduElec> iduApportionList = new List<IduElec>();
                 foreach (ImeiLog imeiLog in timeImeis)
                 {
                     // One second is added to the log end so that the data query also covers the
                     // log's final second.
-                    iduApprationList.AddRange(SqliteHelper.GetIduElecList(imeiLog.St, imeiLog.Et.AddSeconds(1), imeiLog.Imei, content.RsNum, content.SysNum));
+                    iduApportionList.AddRange(SqliteHelper.GetIduElecList(imeiLog.St, imeiLog.Et.AddSeconds(1), imeiLog.Imei, content.RsNum, content.SysNum));
                 }
                 //IduApportion：内机分摊用到的数据
                 //0 IndoorNum,内机号从0开始
@@ -438,7 +436,7 @@ namespace Calculation
                 //3 RunningElec运行电量
                 //4 SelfElec自用电量
                 //5 IduCap额定容量
-                Dictionary<int, ApportionResult> results = 计算同一系统内机分摊电费(apprationType, times, iduApprationList, content.Pubs, content.Invailds, content.Aims, eleDict); //计算出该系统所有内机的电费分摊费用
+                Dictionary<int, ApportionResult> results = 计算同一系统内机分摊电费(apportionType, times, iduApportionList, content.Pubs, content.Invalids, content.Aims, eleDict); //计算出该系统所有内机的电费分摊费用
                 foreach (int iduNum in results.Keys)//存储电费分摊时间
                 {
                     // The output key uses mac, rs, system and unit number, not the middle code
@@ -504,7 +502,7 @@ namespace Calculation
             public int SysNum { get; set; }
             public List<int> Aims { get; set; }
             public List<int> Pubs { get; set; }
-            public List<int> Invailds { get; set; }
+            public List<int> Invalids { get; set; }
 
             public SystemContent(string mac, string imei, int rs, int sys)
             {
@@ -514,7 +512,7 @@ namespace Calculation
                 this.SysNum = sys;
                 this.Aims = new List<int>();
                 this.Pubs = new List<int>();
-                this.Invailds = new List<int>();
+                this.Invalids = new List<int>();
             }
             public SystemContent(string mac, string imei, int rs, int sys, List<int> ps,List<int> invs)
             {
@@ -524,7 +522,7 @@ namespace Calculation
                 this.SysNum = sys;
                 this.Aims = new List<int>();
                 this.Pubs = ps;
-                this.Invailds = invs;
+                this.Invalids = invs;
             }
         }
     }
