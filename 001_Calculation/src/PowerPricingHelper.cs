@@ -128,18 +128,18 @@ namespace Calculation
             // Each system is summed on its own, then added to building totals. The system matching
             // sysID also keeps its own sums.
             int systemCount = systems.Count;
-            double ODUAllCap = 0, 当前系统ODUAllCap = 0, 系统比重=0, odusAllCap = 0, oduAllRunCap = 0, oduSelfAllCap = 0, oduRunCap = 0, idusAllRunElec = 0, idusRunElec = 0, idusAllAppCap = 0, idusAppCap = 0;
+            double ODUAllCap = 0, 当前系统ODUAllCap = 0, 系统比重=0, odusAllSelfCap = 0, oduAllRunCap = 0, oduSelfAllCap = 0, oduRunCap = 0, idusAllRunElec = 0, idusRunElec = 0, idusAllAppCap = 0, idusAppCap = 0;
             double 运行电量, 待机电量, 故障电量, 剩余运行电量, 待机比重, 内机电量比重, 内机分摊电费,公共面积分摊费;
             for (int i = 0; i < systemCount; i++)
             {
                 SystemModel sm = systems[i];
-                double odusCap = 0, eodusCap = 0, oduCap = 0;
+                double odusCap = 0, odusSelfCap = 0, oduCap = 0;
                 double idusElec = 0, idusCap = 0;
                 for (int j = 0; j < sm.Odus.Count; j++)
                 {
                     OduModel odu = sm.Odus[j];
                     odusCap += odu.额定容量;
-                    eodusCap += odu.油温加热功率 + odu.控制板功率;
+                    odusSelfCap += odu.油温加热功率 + odu.控制板功率;
                     oduCap += odu.运行能力;
                 }
                 for (int j = 0; j < sm.Idus.Count; j++)
@@ -152,20 +152,20 @@ namespace Calculation
                 if (sm.系统号==sysID)
                 {
                     当前系统ODUAllCap = odusCap;
-                    oduSelfAllCap = eodusCap;
+                    oduSelfAllCap = odusSelfCap;
                     oduRunCap = oduCap;
                     idusRunElec = idusElec;
                     idusAppCap = idusCap;
                 }
                 ODUAllCap += odusCap;
-                odusAllCap += eodusCap;
+                odusAllSelfCap += odusSelfCap;
                 oduAllRunCap += oduCap;
                 idusAllRunElec += idusElec;
                 idusAllAppCap += idusCap;
             }
             系统比重 = ODUAllCap>0? 当前系统ODUAllCap / ODUAllCap:0;
-            剩余运行电量 =odusAllCap+oduAllRunCap>0? (oduSelfAllCap + oduRunCap) / (odusAllCap + oduAllRunCap):0;
-            待机比重 = odusAllCap>0? oduSelfAllCap / odusAllCap:0;
+            剩余运行电量 =odusAllSelfCap+oduAllRunCap>0? (oduSelfAllCap + oduRunCap) / (odusAllSelfCap + oduAllRunCap):0;
+            待机比重 = odusAllSelfCap>0? oduSelfAllCap / odusAllSelfCap:0;
             内机电量比重 = idusAllRunElec>0? idusRunElec / idusAllRunElec:0;
 
             // "共用电表": the shared meter already includes indoor running use. The indoor sum is
