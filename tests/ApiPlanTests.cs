@@ -126,7 +126,7 @@ namespace Central.Tests
             Assert.True(Ok(_api.Post("/api/Schedule/Delete", new { Type = "delete", ScheduleIds = new[] { id } }, owner).body));
             Assert.False(Ok(_api.Post("/api/Schedule/Delete", new { Type = "remove", ScheduleIds = new[] { id } }, owner).body));
             Assert.Empty(_api.Get("/api/Schedule/List", owner).body);
-            Assert.False(MySqlHelper.CheckMsScheduleIsVaild(id));
+            Assert.False(MySqlHelper.CheckMsScheduleIsValid(id));
         }
 
         [Fact]

@@ -41,8 +41,8 @@ namespace Central.Tests
             Assert.Equal(devices.Select(x => x.DevId).OrderBy(x => x), MySqlHelper.GetDeviceCodesByImei(imei).Select(x => x.Item1).OrderBy(x => x));
             Assert.Equal(imei, MySqlHelper.GetImeiByMac(mac));
 
-            Assert.True(MySqlHelper.UpdateDevStstus(mac + "-1-2-3", "2"));
-            Assert.False(MySqlHelper.UpdateDevStstus(mac + "-9-9-9", "2"));
+            Assert.True(MySqlHelper.UpdateDevStatus(mac + "-1-2-3", "2"));
+            Assert.False(MySqlHelper.UpdateDevStatus(mac + "-9-9-9", "2"));
             Assert.Equal("2", MySqlHelper.GetDevDetail(devices[1].DevId).DevStatus);
         }
 

@@ -464,7 +464,7 @@ namespace Func
                 {
                     // If the parent schedule is no longer valid, the cron is cancelled and the
                     // task is dropped instead of sending anything.
-                    if (MySql.MySqlHelper.CheckMsScheduleIsVaild(sc.ScheduleID))
+                    if (MySql.MySqlHelper.CheckMsScheduleIsValid(sc.ScheduleID))
                     {
                         if (sc.Details.ContainsKey(_type))
                         {

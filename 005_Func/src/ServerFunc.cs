@@ -141,7 +141,7 @@ namespace Func
 
         private void Parser_DevStatusUpdate(object sender, DevStatusUpdateEventArgs e)
         {
-            MySqlHelper.UpdateDevStstus(e.DevID, e.Status.ToString());
+            MySqlHelper.UpdateDevStatus(e.DevID, e.Status.ToString());
             DevStatusUpdate?.Invoke(this, e);
         }
 

@@ -148,10 +148,10 @@ namespace MySql
                                 db.SaveChanges();
                             }
 
-                            Device devTnstance = db.Devices.Where(x => x.SysId.Equals(tmp_sys.Id) && x.Number.Equals(number)).FirstOrDefault();
-                            if (devTnstance == null)
+                            Device devInstance = db.Devices.Where(x => x.SysId.Equals(tmp_sys.Id) && x.Number.Equals(number)).FirstOrDefault();
+                            if (devInstance == null)
                             {
-                                devTnstance = new Device()
+                                devInstance = new Device()
                                 {
                                     SysId = tmp_sys.Id,
                                     Code = code,
@@ -159,7 +159,7 @@ namespace MySql
                                     Id = GetGUID(),
                                     Number = number
                                 };
-                                db.Devices.Add(devTnstance);
+                                db.Devices.Add(devInstance);
                                 db.SaveChanges();
                             }
                         }
@@ -171,7 +171,7 @@ namespace MySql
                 }
             }
         }
-        public static bool UpdateDevStstus(string code, string status)
+        public static bool UpdateDevStatus(string code, string status)
         {
             using (AuxDataContext db = new AuxDataContext())
             {
@@ -224,7 +224,7 @@ namespace MySql
                 }
             }
         }
-        public static DeviceElect GetLastestElectData(string devID)
+        public static DeviceElect GetLatestElectData(string devID)
         {
             using (AuxDataContext db = new AuxDataContext())
             {
@@ -727,7 +727,7 @@ namespace MySql
             }
         }
         //状态检测
-        public static bool CheckMsScheduleIsVaild(string id)
+        public static bool CheckMsScheduleIsValid(string id)
         {
             using (AuxDataContext db = new AuxDataContext())
             {
