@@ -68,7 +68,7 @@ namespace Func
             if (cds.Status.Equals("valid") && CentralizedDetails.Count > 0 && cds.CentralizedDevices.Count > 0)
             {
                 // Each key in the result gets one command carrying its list of codes.
-                Dictionary<string, List<string>> devctrls = MySqlHelper.GetImeiDictByDevIDs(cds.CentralizedDevices.Select(cds => { return cds.DevId; }).ToList());
+                Dictionary<string, List<string>> imeiCodes = MySqlHelper.GetImeiDictByDevIDs(cds.CentralizedDevices.Select(x => x.DevId).ToList());
                 List<string> states = new List<string>();
                 foreach (var cd in CentralizedDetails)
                 {
@@ -117,15 +117,15 @@ namespace Func
                     string Formula = Key + ":" + Value;
                     states.Add(Formula);
                 }
-                foreach (var devid in devctrls.Keys)
+                foreach (var imei in imeiCodes.Keys)
                 {
-                    // Every device gets the same full list of states in a single command.
+                    // Every gateway gets the same full list of states in a single command.
                     SystemControl sc = new SystemControl
                     {
                         Type = "s",
-                        Imei = devid,
-                        Codes = (IList<string>)devctrls[devid],
-                        Controls = (IList<string>)states,
+                        Imei = imei,
+                        Codes = imeiCodes[imei],
+                        Controls = states,
                     };
                     MQTTClient.GetInstance("").Publish("/Centralized/Control/CentralFunc", JsonConvert.SerializeObject(sc));
                     string strControls = "";
@@ -135,13 +135,13 @@ namespace Func
                     }
                     string strCodes = "";
 
-                    foreach (string code in devctrls[devid])
+                    foreach (string code in imeiCodes[imei])
                     {
                         strCodes = strCodes + code + ",";
                     }
                     // The log line is "CentralFunc: s;key;code1,code2,;ctrl1,ctrl2,", and each
                     // list keeps a trailing comma.
-                    string logCtrl = string.Format("CentralFunc: {0};{1};{2};{3}", "s", devid, strCodes, strControls);
+                    string logCtrl = string.Format("CentralFunc: {0};{1};{2};{3}", "s", imei, strCodes, strControls);
                     LogTxtSaver.GetInstance().Save(logCtrl);
                 }
             }

@@ -384,9 +384,9 @@ namespace Func
             // A time at or past one day moves to the next weekday by rotating the bit mask left
             // once. Example: 0x40 (bit 6) becomes 0x01, so Saturday wraps to Sunday, and 0x06
             // becomes 0x0C. Only one day is subtracted, so 172800 or more still overflows below.
-            if (seconds >= 86400 * 1)
+            if (seconds >= 86400)
             {
-                seconds = seconds - 86400 * 1;
+                seconds = seconds - 86400;
                 if ((weeks & 0x40) > 0)
                 {
                     weeks = (weeks << 1) & 0x7e | 0x01;
@@ -447,7 +447,7 @@ namespace Func
 
         }
         public event EventHandler<Model.ScheduleModel.ScheduleForCronModel> UpdateScheduleTask;
-        public event EventHandler<string> CancleScheduleTask;
+        public event EventHandler<string> CancelScheduleTask;
         /// <summary>
         /// Item2 is the line type, "Normal" or "ZoneEnd", and it picks which prepared commands are
         /// published.
@@ -489,7 +489,7 @@ namespace Func
                     }
                     else
                     {
-                        CancleScheduleTask(this, cronID.Item1);
+                        CancelScheduleTask(this, cronID.Item1);
                         scheduleTasksList.Remove(sc);
                     }
                 }
@@ -534,7 +534,7 @@ namespace Func
                             List<MySql.Models.Schedule> slist = MySqlHelper.GetAllSchedules();
                             foreach (var s in slist)
                             {
-                                Dictionary<string, List<string>> crtlSetImei = MySqlHelper.GetImeiDictByDevIDs(s.ScheduleDevices.Select(sds => { return sds.DevId; }).ToList());
+                                Dictionary<string, List<string>> imeiCodes = MySqlHelper.GetImeiDictByDevIDs(s.ScheduleDevices.Select(x => x.DevId).ToList());
                                 foreach (var sd in s.ScheduleDetails)
                                 {
                                     // The cron id joins the schedule id and the detail id, so each
@@ -589,14 +589,14 @@ namespace Func
                                         {
                                             sdcs.Add("Normal", new List<CentralParse.Sys.SystemControl>());
                                         }
-                                        foreach (var devid in crtlSetImei.Keys)
+                                        foreach (var imei in imeiCodes.Keys)
                                         {
                                             CentralParse.Sys.SystemControl sc = new CentralParse.Sys.SystemControl
                                             {
                                                 Type = "s",
-                                                Imei = devid,
-                                                Codes = (IList<string>)crtlSetImei[devid],
-                                                Controls = (IList<string>)(new List<string>() { Formula }),
+                                                Imei = imei,
+                                                Codes = imeiCodes[imei],
+                                                Controls = new List<string>() { Formula },
                                             };
                                             sdcs["Normal"].Add(sc);
                                         }
@@ -611,14 +611,14 @@ namespace Func
                                             {
                                                 sdcs.Add("ZoneEnd", new List<CentralParse.Sys.SystemControl>());
                                             }
-                                            foreach (var devid in crtlSetImei.Keys)
+                                            foreach (var imei in imeiCodes.Keys)
                                             {
                                                 CentralParse.Sys.SystemControl sc = new CentralParse.Sys.SystemControl
                                                 {
                                                     Type = "s",
-                                                    Imei = devid,
-                                                    Codes = (IList<string>)crtlSetImei[devid],
-                                                    Controls = (IList<string>)(new List<string>() { FormulaEnd })
+                                                    Imei = imei,
+                                                    Codes = imeiCodes[imei],
+                                                    Controls = new List<string>() { FormulaEnd }
                                                 };
                                                 sdcs["ZoneEnd"].Add(sc);
                                             }
@@ -646,7 +646,7 @@ namespace Func
                                     }
                                     else
                                     {
-                                        CancleScheduleTask(this, _cronID);
+                                        CancelScheduleTask(this, _cronID);
                                     }
                                 }
 

@@ -57,7 +57,7 @@ namespace Func
 
             CronFunc.GetInstance().ScheduleTimesUp += Cron_ScheduleTimesUp;
             ScheduleFunc.GetInstance().UpdateScheduleTask += Schedule_UpdateScheduleTask;
-            ScheduleFunc.GetInstance().CancleScheduleTask += Schedule_CancleScheduleTask;
+            ScheduleFunc.GetInstance().CancelScheduleTask += Schedule_CancelScheduleTask;
             return CentralFunc.GetInstance().Start() && CronFunc.GetInstance().Start() && ScheduleFunc.GetInstance().Start();
         }
 
@@ -65,7 +65,7 @@ namespace Func
         {
             CronFunc.GetInstance().ScheduleTimesUp -= Cron_ScheduleTimesUp;
             ScheduleFunc.GetInstance().UpdateScheduleTask -= Schedule_UpdateScheduleTask;
-            ScheduleFunc.GetInstance().CancleScheduleTask -= Schedule_CancleScheduleTask;
+            ScheduleFunc.GetInstance().CancelScheduleTask -= Schedule_CancelScheduleTask;
             bool stopped = ScheduleFunc.GetInstance().Stop() & CronFunc.GetInstance().Stop() & CentralFunc.GetInstance().Stop();
             if (MQTTClient.mqttClient != null)
             {
@@ -160,7 +160,7 @@ namespace Func
             CronFunc.GetInstance().SetScheduleCron(e);
         }
 
-        private void Schedule_CancleScheduleTask(object sender, string e)
+        private void Schedule_CancelScheduleTask(object sender, string e)
         {
             CronFunc.GetInstance().RemoveScheduleCron(e);
         }
