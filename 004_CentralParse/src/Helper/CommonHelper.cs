@@ -142,7 +142,7 @@ namespace CentralParse.Helper
                 }
 				else
                 {
-					return macString.Substring(0, len); ;
+					return macString.Substring(0, len);
                 }
 			}
 			return macString;

@@ -26,11 +26,11 @@ namespace CentralParse.Helper
                 using Stream stream = new FileStream(fullPath, FileMode.Create);
                 byte[] bArr = new byte[1024];
                 // The body is copied in 1 KB chunks until Read returns 0.
-                int size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                int size = responseStream.Read(bArr, 0, bArr.Length);
                 while (size > 0)
                 {
                     stream.Write(bArr, 0, size);
-                    size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                    size = responseStream.Read(bArr, 0, bArr.Length);
                 }
                 // The using declarations also close the streams and the response when a read or
                 // write fails.

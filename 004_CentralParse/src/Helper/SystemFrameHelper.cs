@@ -15,8 +15,8 @@ namespace CentralParse.Helper
 		{
 			// Bytes 16 and 17 are a big-endian data length that counts the function code plus its
 			// data.
-			var len1 = (byte)frameWithTime.FrameBytes.Skip(16).First();
-			var len2 = (byte)frameWithTime.FrameBytes.Skip(17).First();
+			var len1 = frameWithTime.FrameBytes.Skip(16).First();
+			var len2 = frameWithTime.FrameBytes.Skip(17).First();
 			var len = (len1 << 8) + len2;
 			// This adds 2 header bytes, 7 target address bytes, 7 source address bytes, 2 length
 			// bytes and 1 CRC byte. For example len 5 gives a 24-byte frame.

@@ -1,3 +1,4 @@
+using CentralParse.Constant;
 using CentralParse.CustomEventArgs;
 using CentralParse.Helper;
 using CentralParse.ISys;
@@ -95,10 +96,10 @@ namespace CentralParse.Sys
             }
             // Only frames addressed to the platform or to the all-zero broadcast address are
             // processed; everything else is ignored without any action.
-            if ((systemFrame.AimAddress == "01020304050607") || (systemFrame.AimAddress == "00000000000000"))
+            if ((systemFrame.AimAddress == CommonConst.PC_MAC) || (systemFrame.AimAddress == "00000000000000"))
             {
                 //本平台下发的命令，不处理
-                if (systemFrame.SourceAddress == "01020304050607")
+                if (systemFrame.SourceAddress == CommonConst.PC_MAC)
                 {
                     // Frames whose source is the platform address are its own commands coming
                     // back, and they are dropped.
@@ -372,7 +373,7 @@ namespace CentralParse.Sys
                                 }
                                 //单大颗粒命令制作完成
                                 var dataFrame = new ScSystemCmd(0x52,
-                                "01020304050607", sAddress, cmdBytes, DateTime.Now, systemControl.Imei);
+                                CommonConst.PC_MAC, sAddress, cmdBytes, DateTime.Now, systemControl.Imei);
                                 // The same cmdBytes array is passed to each frame and then
                                 // overwritten, so each handler must use or copy the data before
                                 // the next setting is written.
@@ -471,7 +472,7 @@ namespace CentralParse.Sys
                         }
                         //单240颗粒命令制作完成
                         var dataFrame = new ScSystemCmd(0x52,
-                        "01020304050607", sAddress, cmdBytes, DateTime.Now, systemControl.Imei);
+                        CommonConst.PC_MAC, sAddress, cmdBytes, DateTime.Now, systemControl.Imei);
                         // One combined frame is sent for each port/host group after every control
                         // has been applied.
                         SystemSc?.Invoke(this, new SystemScEventArgs(dataFrame));
@@ -509,7 +510,7 @@ namespace CentralParse.Sys
                     }
                     // The acknowledgement is a weighted sum of the platform address bytes with
                     // weights 2,4,9,7,6,3,7, sent as 2 bytes high byte first.
-                    byte[] systemAddress = CommonHelper.HexStringToByteArray("01020304050607").Reverse().ToArray();
+                    byte[] systemAddress = CommonHelper.HexStringToByteArray(CommonConst.PC_MAC).Reverse().ToArray();
                     //检查系统机器码是否正确
                     if (systemAddress.Length < 7)
                     {
@@ -522,7 +523,7 @@ namespace CentralParse.Sys
                     byte[] sBytes = new byte[] { (byte)((sMask >> 8) & 0xFF), (byte)(sMask & 0xFF) };
                     //向主机返回确认帧
                     ScSystemCmd systemControlCmd = new ScSystemCmd(0x50,
-                        "01020304050607", replyFrame.SourceAddress, sBytes, DateTime.Now, replyFrame.Imei);
+                        CommonConst.PC_MAC, replyFrame.SourceAddress, sBytes, DateTime.Now, replyFrame.Imei);
                     SystemSc?.Invoke(this, new SystemScEventArgs(systemControlCmd));
                     break;
                 // The payload skips 5 header bytes and then holds 30-byte records; any leftover
@@ -531,17 +532,17 @@ namespace CentralParse.Sys
                     /*系统状态数据帧*/
                     byte[] dataByte = replyFrame.DataBytes.Skip(5).ToArray();
                     DateTime now = DateTime.Now;
-                    int mcodecnt = dataByte.Length / SINGLE_DATA_BYTE_LEN;
-                    if (mcodecnt <= 0) { break; }
-                    for (int i = 0; i < mcodecnt; i++)
+                    int recordCount = dataByte.Length / SINGLE_DATA_BYTE_LEN;
+                    if (recordCount <= 0) { break; }
+                    for (int i = 0; i < recordCount; i++)
                     {
-                        byte[] codebArray = dataByte.Skip(i * SINGLE_DATA_BYTE_LEN).Take(SINGLE_DATA_BYTE_LEN).ToArray();
+                        byte[] record = dataByte.Skip(i * SINGLE_DATA_BYTE_LEN).Take(SINGLE_DATA_BYTE_LEN).ToArray();
                         string sh_addr = replyFrame.SourceAddress;
                         // Byte 0 holds the port in the high nibble and the host in the low nibble;
                         // these and the unit in byte 1 are stored plus one.
-                        int port_addr = ((codebArray[0] >> 4) & 0x0F) + 1;
-                        int sys_addr = (codebArray[0] & 0x0F) + 1;
-                        int dev_addr = (codebArray[1] & 0xFF) + 1;
+                        int port_addr = ((record[0] >> 4) & 0x0F) + 1;
+                        int sys_addr = (record[0] & 0x0F) + 1;
+                        int dev_addr = (record[1] & 0xFF) + 1;
                         // Records with port or host above 4 are logged with the whole payload and
                         // skipped.
                         if ((port_addr > 4) || (sys_addr > 4))
@@ -567,7 +568,7 @@ namespace CentralParse.Sys
                             //数据库保存设备信息
                             MySqlHelper.SaveDevices(devId, sh_addr, port_addr, sys_addr, dev_addr);
                         }
-                        string devState = _deviceDict[devId].UpdateData(codebArray, now);
+                        string devState = _deviceDict[devId].UpdateData(record, now);
                         // Status is 0 when the unit is missing, 1 when it is online and 2 when it
                         // reports offline.
                         DevStatusUpdate?.Invoke(this, new DevStatusUpdateEventArgs(devId,
@@ -596,20 +597,20 @@ namespace CentralParse.Sys
                         (byte)nowtime.Second
                     };
                     ScSystemCmd timeCmd = new ScSystemCmd(0x5F,
-                        "01020304050607", replyFrame.SourceAddress, refTime, DateTime.Now, replyFrame.Imei);
+                        CommonConst.PC_MAC, replyFrame.SourceAddress, refTime, DateTime.Now, replyFrame.Imei);
                     SystemSc?.Invoke(this, new SystemScEventArgs(timeCmd));
                     break;
                 // The JSON text ends at the first 0x00 byte; a payload with no terminator gives an
                 // empty string and is dropped.
                 case 0x66:
                     /*json转发*/
-                    var dataByref = replyFrame.DataBytes.ToArray();
+                    var jsonBytes = replyFrame.DataBytes.ToArray();
                     string dataStr = "";
-                    for (int i = 0; i < dataByref.Length; i++)
+                    for (int i = 0; i < jsonBytes.Length; i++)
                     {
-                        if (dataByref[i] == 0x00)
+                        if (jsonBytes[i] == 0x00)
                         {
-                            dataStr = CommonHelper.ByteArrayToASCIIString(dataByref.Take(i).ToArray());
+                            dataStr = CommonHelper.ByteArrayToASCIIString(jsonBytes.Take(i).ToArray());
                             break;
                         }
                     }
@@ -695,9 +696,9 @@ namespace CentralParse.Sys
                 Data.Heater = ((rawDatas[3] & 0x20) > 0);
                 Data.Clean = ((rawDatas[3] & 0x40) > 0);
                 Data.SwitchLock = ((rawDatas[3] & 0x80) > 0);
-                Data.ModeLock = (((rawDatas[2] & 0x01) & 0x01) > 0);
-                Data.SetTemLock = (((rawDatas[2] & 0x02) & 0x02) > 0);
-                Data.WindLevelLock = (((rawDatas[2] & 0x04) & 0x04) > 0);
+                Data.ModeLock = ((rawDatas[2] & 0x01) > 0);
+                Data.SetTemLock = ((rawDatas[2] & 0x02) > 0);
+                Data.WindLevelLock = ((rawDatas[2] & 0x04) > 0);
                 Data.Offline = ((rawDatas[2] & 0x80) > 0);
                 Data.Mode = (ushort)(rawDatas[9] + (rawDatas[8] << 8));
                 Data.WindLevel = (ushort)(rawDatas[13] + (rawDatas[12] << 8));
