@@ -160,15 +160,15 @@ namespace MQTT
         {
             try
             {
-                var Outstr = topicName.Trim();
-                if (string.IsNullOrEmpty(Outstr))
+                var s_topic = topicName.Trim();
+                if (string.IsNullOrEmpty(s_topic))
                 { return; }
 
                 if (mqttClient.IsConnected == false)
                 { return; }
 
                 var applicationMessage = new MqttApplicationMessageBuilder()
-                     .WithTopic(Outstr)
+                     .WithTopic(s_topic)
                      .WithPayload(message)
                      .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                      .WithRetainFlag(Retain)
@@ -186,15 +186,15 @@ namespace MQTT
         {
             try
             {
-                var Outstr = topicName.Trim();
-                if (string.IsNullOrEmpty(Outstr))
+                var s_topic = topicName.Trim();
+                if (string.IsNullOrEmpty(s_topic))
                 { return; }
 
                 if (mqttClient.IsConnected == false)
                 { return; }
 
                 var applicationMessage = new MqttApplicationMessageBuilder()
-                     .WithTopic(Outstr)
+                     .WithTopic(s_topic)
                      .WithPayload(message)
                      .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                      .WithRetainFlag(Retain)

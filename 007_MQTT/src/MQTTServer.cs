@@ -79,7 +79,7 @@ namespace MQTT
             {
                 var options = new MqttServerOptionsBuilder()
                     .WithDefaultEndpoint()
-                    .WithDefaultEndpointBoundIPAddress(IPAddress.Parse("0.0.0.0"))
+                    .WithDefaultEndpointBoundIPAddress(IPAddress.Any)
                     .WithDefaultEndpointPort(1884);
 
                 mqttServer = new MqttServerFactory().CreateMqttServer(options.Build());
@@ -248,17 +248,17 @@ namespace MQTT
                 // The four connection and subscription handlers are empty and only satisfy the
                 // broker's handler slots.
                 mqttServer.ClientSubscribedTopicAsync += MqttServer_SubscribedTopic;
-                mqttServer.ClientUnsubscribedTopicAsync += MqttServer_UnSubscribedTopic;
+                mqttServer.ClientUnsubscribedTopicAsync += MqttServer_UnsubscribedTopic;
 
                 mqttServer.ClientConnectedAsync += MqttServer_ClientConnected;
-                mqttServer.ClientDisconnectedAsync += MqttServer_ClientDisConnected;
+                mqttServer.ClientDisconnectedAsync += MqttServer_ClientDisconnected;
                 // Building options and setting every handler come before StartAsync, so no message
                 // can arrive before the routing handler is in place.
                 await mqttServer.StartAsync();
             }
-            catch (Exception r)
+            catch (Exception e)
             {
-                LogTxtSaver.GetInstance().Save("MQTT Server Start Failed: " + r.Message, DateTime.Now);
+                LogTxtSaver.GetInstance().Save("MQTT Server Start Failed: " + e.Message, DateTime.Now);
             }
         }
 
@@ -271,7 +271,7 @@ namespace MQTT
         {
         }
 
-        private static async Task MqttServer_UnSubscribedTopic(ClientUnsubscribedTopicEventArgs e)
+        private static async Task MqttServer_UnsubscribedTopic(ClientUnsubscribedTopicEventArgs e)
         {
         }
 
@@ -279,7 +279,7 @@ namespace MQTT
         {
         }
 
-        private static async Task MqttServer_ClientDisConnected(ClientDisconnectedEventArgs e)
+        private static async Task MqttServer_ClientDisconnected(ClientDisconnectedEventArgs e)
         {
         }
 
@@ -304,15 +304,15 @@ namespace MQTT
         /// </summary>
         private string GetAddressIP()
         {
-            string AddressIP = string.Empty;
-            foreach (IPAddress _IPAddress in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
+            string addressIP = string.Empty;
+            foreach (IPAddress ipAddress in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
             {
-                if (_IPAddress.AddressFamily.ToString() == "InterNetwork")
+                if (ipAddress.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    AddressIP = _IPAddress.ToString();
+                    addressIP = ipAddress.ToString();
                 }
             }
-            return AddressIP;
+            return addressIP;
         }
     }
 }
