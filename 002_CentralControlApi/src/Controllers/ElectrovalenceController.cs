@@ -40,8 +40,7 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public List<Electrovalence> list()
         {
-            var m = _dbContext.Electrovalences.ToList();
-            return m;
+            return _dbContext.Electrovalences.ToList();
         }
 
         /// <summary>
@@ -54,8 +53,7 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public List<ElectrovalenceDetail> detail()
         {
-            var m = _dbContext.ElectrovalenceDetails.ToList();
-            return m;
+            return _dbContext.ElectrovalenceDetails.ToList();
         }
 
         /// <summary>

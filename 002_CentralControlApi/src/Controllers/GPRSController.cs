@@ -118,22 +118,22 @@ namespace CentralControlApi.Controllers
                     // dash keeps a MAC that is only a prefix of a longer one from being rewritten.
                     // This and the next two blocks only stage changes; nothing is written until
                     // the single SaveChanges below.
-                    List<DeviceElectLog> items1 = _dbContext.DeviceElectLogs.Where(x => x.DevCode.StartsWith(currentMac + "-")).ToList();
-                    foreach (DeviceElectLog d in items1)
+                    List<DeviceElectLog> electLogs = _dbContext.DeviceElectLogs.Where(x => x.DevCode.StartsWith(currentMac + "-")).ToList();
+                    foreach (DeviceElectLog d in electLogs)
                     {
                         // Replace swaps every occurrence of "<oldmac>-" in the code, not just the
                         // leading one.
                         d.DevCode = d.DevCode.Replace(currentMac + "-", newMac + "-");
                     }
 
-                    List<PublicDevice> items2 = _dbContext.PublicDevices.Where(x => x.SysCode.StartsWith(currentMac + "-")).ToList();
-                    foreach (PublicDevice d in items2)
+                    List<PublicDevice> publicDevices = _dbContext.PublicDevices.Where(x => x.SysCode.StartsWith(currentMac + "-")).ToList();
+                    foreach (PublicDevice d in publicDevices)
                     {
                         d.SysCode = d.SysCode.Replace(currentMac + "-", newMac + "-");
                     }
 
-                    List<Device> items3 = _dbContext.Devices.Where(x => x.Code.StartsWith(currentMac + "-")).ToList();
-                    foreach (Device d in items3)
+                    List<Device> devices = _dbContext.Devices.Where(x => x.Code.StartsWith(currentMac + "-")).ToList();
+                    foreach (Device d in devices)
                     {
                         d.Code = d.Code.Replace(currentMac + "-", newMac + "-");
                     }

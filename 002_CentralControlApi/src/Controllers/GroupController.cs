@@ -33,8 +33,7 @@ namespace CentralControlApi.Controllers
         [HttpGet]
         public List<Group> Get()
         {
-            List<Group> list = _dbContext.Groups.OrderBy(x => x.Name).ToList();
-            return list;
+            return _dbContext.Groups.OrderBy(x => x.Name).ToList();
         }
         /// <summary>
         /// 分组重命名
@@ -400,7 +399,7 @@ namespace CentralControlApi.Controllers
         [AuthenticationFilter]
         [ExceptionFilter]
         [HttpPost]
-        public HttpResultModel SaveImgs(GropuImgSaveModel gism)
+        public HttpResultModel SaveImgs(GroupImgSaveModel gism)
         {
             HttpResultModel hrm = new HttpResultModel();
             try

@@ -40,7 +40,7 @@ namespace CentralControlApi.DTOs
             public string Name { get; set; }
         }
 
-        public class GropuDeviceModel
+        public class GroupDeviceModel
         {
             public string GroupId { get; set; }
 
@@ -53,7 +53,7 @@ namespace CentralControlApi.DTOs
             public string Position { get; set; }
         }
 
-        public class GropuImgSaveModel
+        public class GroupImgSaveModel
         {
             public string GroupId { get; set; }
 
