@@ -34,7 +34,7 @@ namespace CentralControlApi.Controllers
             User user = _dbContext.Users.Where(x => x.Id.Equals(userID)).FirstOrDefault();
             if (user != null)
             {
-                var now = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-01 00:00:00"));
+                var month = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-01 00:00:00"));
                 if (user.Role > 1 && user.Allocation != "all")
                 {
                     var query = from ud in _dbContext.UserDevices
@@ -47,33 +47,33 @@ namespace CentralControlApi.Controllers
                         double val = 0;
                         foreach (var devID in devIDs)
                         {
-                            val += _dbContext.DeviceElects.Where(de => de.DevId == devID && de.Time >= now && de.Time < now.AddMonths(1)).Select(de => de.ElectValue).Sum();
+                            val += _dbContext.DeviceElects.Where(de => de.DevId == devID && de.Time >= month && de.Time < month.AddMonths(1)).Select(de => de.ElectValue).Sum();
                         }
                         MonthlyElectModel model = new MonthlyElectModel()
                         {
                             ID = i,
-                            Year = now.Year,
-                            Month = now.Month,
+                            Year = month.Year,
+                            Month = month.Month,
                             Value = val
                         };
                         list.Add(model);
-                        now = now.AddMonths(-1);
+                        month = month.AddMonths(-1);
                     }
                 }
                 else
                 {
                     for (int i = 0; i < 12; i++)
                     {
-                        double val = _dbContext.DeviceElects.Where(de => de.Time >= now && de.Time < now.AddMonths(1)).Select(de => de.ElectValue).Sum();
+                        double val = _dbContext.DeviceElects.Where(de => de.Time >= month && de.Time < month.AddMonths(1)).Select(de => de.ElectValue).Sum();
                         MonthlyElectModel model = new MonthlyElectModel()
                         {
                             ID = i,
-                            Year = now.Year,
-                            Month = now.Month,
+                            Year = month.Year,
+                            Month = month.Month,
                             Value = val
                         };
                         list.Add(model);
-                        now = now.AddMonths(-1);
+                        month = month.AddMonths(-1);
                     }
                 }
             }
@@ -91,7 +91,7 @@ namespace CentralControlApi.Controllers
             {
                 var now = DateTime.Now;
                 now = Convert.ToDateTime(now.ToString("yyyy-MM-dd 00:00:00"));
-                var today = now.AddDays(-1);
+                var day = now.AddDays(-1);
                 if (user.Role > 1 && user.Allocation != "all")
                 {
                     var query = from ud in _dbContext.UserDevices
@@ -104,33 +104,33 @@ namespace CentralControlApi.Controllers
                         double val = 0;
                         foreach (var devID in devIDs)
                         {
-                            val += _dbContext.DeviceElects.Where(de => de.DevId == devID && de.Time >= today && de.Time < today.AddDays(1)).Select(de => de.ElectValue).Sum();
+                            val += _dbContext.DeviceElects.Where(de => de.DevId == devID && de.Time >= day && de.Time < day.AddDays(1)).Select(de => de.ElectValue).Sum();
                         }
                         DailyElectModel model = new DailyElectModel()
                         {
                             ID = i,
-                            Date = today,
-                            Day = today.Day,
+                            Date = day,
+                            Day = day.Day,
                             Value = val
                         };
                         list.Add(model);
-                        today = today.AddDays(-1);
+                        day = day.AddDays(-1);
                     }
                 }
                 else
                 {
                     for (int i = 0; i < 30; i++)
                     {
-                        double val = _dbContext.DeviceElects.Where(de => de.Time >= today && de.Time < today.AddDays(1)).Select(de => de.ElectValue).Sum();
+                        double val = _dbContext.DeviceElects.Where(de => de.Time >= day && de.Time < day.AddDays(1)).Select(de => de.ElectValue).Sum();
                         DailyElectModel model = new DailyElectModel()
                         {
                             ID = i,
-                            Date = today,
-                            Day = today.Day,
+                            Date = day,
+                            Day = day.Day,
                             Value = val
                         };
                         list.Add(model);
-                        today = today.AddDays(-1);
+                        day = day.AddDays(-1);
                     }
                 }
             }
