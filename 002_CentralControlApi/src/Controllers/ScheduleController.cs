@@ -207,7 +207,7 @@ namespace CentralControlApi.Controllers
                     }
 
                     bool ret = true;
-                    string temp = "";
+                    string failID = "";
 
                     foreach (var cid in cdm.ScheduleIds)
                     {
@@ -220,14 +220,14 @@ namespace CentralControlApi.Controllers
                         else
                         {
                             ret = false;
-                            temp += cid.ToString() + " ";
+                            failID += cid.ToString() + " ";
                         }
                     }
 
                     result.Success = ret;
                     if (!ret)
                     {
-                        result.Message = "id为 " + temp + "的日程删除失败！";
+                        result.Message = "id为 " + failID + "的日程删除失败！";
                         break;
                     }
 
@@ -269,7 +269,7 @@ namespace CentralControlApi.Controllers
                     }
 
                     bool ret = true;
-                    string temp = "";
+                    string failID = "";
 
                     foreach (var did in cddm.DetailIds)
                     {
@@ -281,7 +281,7 @@ namespace CentralControlApi.Controllers
                         else
                         {
                             ret = false;
-                            temp += did.ToString() + " ";
+                            failID += did.ToString() + " ";
                         }
                     }
 
@@ -290,7 +290,7 @@ namespace CentralControlApi.Controllers
                     result.Success = ret;
                     if (!ret)
                     {
-                        result.Message = "id为 " + temp + "的日程详情删除失败！";
+                        result.Message = "id为 " + failID + "的日程详情删除失败！";
                         break;
                     }
 
@@ -326,7 +326,7 @@ namespace CentralControlApi.Controllers
             else
             {
                 bool ret = true;
-                string temp = "";
+                string failID = "";
 
                 var schedule = _dbContext.Schedules.Where(x => x.Id == scheduleID).FirstOrDefault();
                 if (schedule == null || !_isOwner(schedule))
@@ -360,14 +360,14 @@ namespace CentralControlApi.Controllers
                             else
                             {
                                 ret = false;
-                                temp += devID.ToString() + " ";
+                                failID += devID.ToString() + " ";
                             }
                         }
 
                         result.Success = ret;
                         if (!ret)
                         {
-                            result.Message = "id为 " + temp + "的设备绑定失败！";
+                            result.Message = "id为 " + failID + "的设备绑定失败！";
                             break;
                         }
 
@@ -390,14 +390,14 @@ namespace CentralControlApi.Controllers
                             else
                             {
                                 ret = false;
-                                temp += devID.ToString() + " ";
+                                failID += devID.ToString() + " ";
                             }
                         }
 
                         result.Success = ret;
                         if (!ret)
                         {
-                            result.Message = "id为 " + temp + "的设备解除绑定失败！";
+                            result.Message = "id为 " + failID + "的设备解除绑定失败！";
                             break;
                         }
 
