@@ -264,11 +264,11 @@ namespace Func
             actived = true;
             cronLines = new List<CronLine>();
             cronLines.Add(new CronLine(w, s, "Normal"));
-            if (t.Equals("0"))
+            if (t.Equals(Model.ScheduleModel.ScheduleTypeConst.ZONE))
             {
                 cronLines.Add(new CronLine(w, s + d * 60, "ZoneEnd"));
             }
-            else if (t.Equals("2"))
+            else if (t.Equals(Model.ScheduleModel.ScheduleTypeConst.CONTINUATION))
             {
                 for (int k = 1; k < d; k++)
                 {
@@ -602,7 +602,7 @@ namespace Func
                                         }
                                         // Zone details also send ValueEnd when the zone ends,
                                         // scaled for temperature like Value.
-                                        if (sd.Type.Equals("0"))
+                                        if (sd.Type.Equals(Model.ScheduleModel.ScheduleTypeConst.ZONE))
                                         {
                                             string ValueEnd = sd.ValueEnd.ToString();
                                             if (Key.Equals("SetTem")) ValueEnd = ValueEnd + "0";
